@@ -1,0 +1,104 @@
+/*
+ * Developer checks that a custom save round-trips across a process restart. SaveProbe does two
+ * jobs. On a save without the three test gifts, it wipes the player's upgrades, equips
+ * Ossification, BlackSun and Fate, sets distinctive counters and writes every save layer. On a
+ * later run, when those gifts are present, it asserts the restored values instead.
+ */
+using System;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+
+namespace FanDarkAbilities
+{
+    static class IntegrationVerification
+    {
+        internal static bool running;
+
+        /// <summary>
+        /// Throws on the first failed condition, so later checks in the same probe are never
+        /// reached.
+        /// </summary>
+        static void Check(bool condition, string message)
+        {
+            if (!condition) throw new Exception("INTEGRATION FAIL: " + message);
+            Debug.Log("INTEGRATION PASS: " + message);
+        }
+
+        static void Clear(EffectHost h)
+        {
+            var inventory = h.owner.playerComponents.inventory.upgrade;
+            for (int i = 0; i < inventory.upgrades.Count; i++)
+            {
+                if (inventory.upgrades[i] == null) continue;
+                inventory.upgrades[i].Detach();
+                inventory.Remove(i);
+            }
+            h.Refresh();
+        }
+
+        /// <summary>
+        /// Finds the upgrade reference whose name equals the gift's catalog id; Single throws if
+        /// none or several match. The level is set to definition.levels, then the host and
+        /// character stats are refreshed so the gift applies at once.
+        /// </summary>
+        static void Equip(EffectHost h, Gift g, int slot)
+        {
+            var inventory = h.owner.playerComponents.inventory.upgrade;
+            var definition = Catalog.All[(int)g];
+            inventory.EquipAt(Characters.Gear.Upgrades.UpgradeResource.instance.upgradeReferences
+                .Single(r => r.name == definition.id), slot);
+            inventory.upgrades[slot].SetLevel(definition.levels);
+            h.Refresh();
+            h.owner.stat.Update();
+        }
+
+        static System.Collections.IEnumerator Wait(EffectHost h, float seconds)
+        {
+            float end = h.time + seconds;
+            while (h != null && h.time < end) yield return null;
+        }
+
+        internal static void SaveProbe()
+        {
+            var level = Services.Service.Instance.levelManager;
+            EffectHost h = EffectHost.Ensure(level.player);
+            // Finding all three gifts marks the run after the restart, so this branch only
+            // verifies.
+            if (h.Has(Gift.Ossification) && h.Has(Gift.BlackSun) && h.Has(Gift.Fate))
+            {
+                Check(h.revivals == 3 && h.awakenings == 2 && h.destroyed == 7, "saved counters restored after process restart");
+                Check(h.Level(Gift.Ossification) == 1 && h.Level(Gift.BlackSun) == 1 && h.Level(Gift.Fate) == 1, "three custom references restored after process restart");
+                Debug.Log("EXPANSION RESTART RESTORATION COMPLETE");
+                return;
+            }
+            Clear(h);
+            Equip(h, Gift.Ossification, 0);
+            Equip(h, Gift.BlackSun, 1);
+            Equip(h, Gift.Fate, 2);
+            h.revivals = 3;
+            h.awakenings = 2;
+            h.destroyed = 7;
+            h.fissionTime = 512.5f;
+            // Level state, currency and the platform save file are all written so the probe
+            // survives a full restart.
+            level.Save();
+            Data.GameData.Currency.SaveAll();
+            Platforms.PlatformManager.Instance.SaveDataToFile();
+            Debug.Log("EXPANSION SAVE PROBE WRITTEN; RESTART THEN PRESS F12; RESTORE ORIGINAL BACKUP AFTER TEST");
+        }
+
+        /// <summary>
+        /// Sends the player through the first activated gate under the current map and throws when
+        /// none is active.
+        /// </summary>
+        internal static void NextMap()
+        {
+            var character = Services.Service.Instance.levelManager.player;
+            var gate = Level.Map.Instance.GetComponentsInChildren<Level.Gate>()
+                .FirstOrDefault(g => g.activated);
+            if (gate == null) throw new Exception("No active gate");
+            gate.InteractWith(character);
+        }
+    }
+}
