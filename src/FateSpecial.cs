@@ -13,7 +13,6 @@ using System.Linq;
 using Characters;
 using Characters.Actions;
 using Characters.Gear.Weapons;
-using PlatformerMovement;
 using UnityEngine;
 
 namespace FanDarkAbilities

@@ -1,7 +1,7 @@
 /*
  * Developer checks that a custom save round-trips across a process restart. SaveProbe does two
  * jobs. On a save without the three test gifts, it wipes the player's upgrades, equips
- * Ossification, BlackSun and Fate, sets distinctive counters and writes every save layer. On a
+ * Ossification, BlackSun and Deadweight, sets distinctive counters and writes every save layer. On a
  * later run, when those gifts are present, it asserts the restored values instead.
  */
 using System;
@@ -59,23 +59,64 @@ namespace FanDarkAbilities
             while (h != null && h.time < end) yield return null;
         }
 
+        /// <summary>
+        /// Checks, while the game runs, the gifts whose effects play out over time. A second call
+        /// while a run is going returns at once. The finally block puts back the upgrades at their
+        /// slots and levels, the health and the Fission countdown.
+        /// </summary>
+        internal static System.Collections.IEnumerator Run()
+        {
+            if (running) yield break;
+            running = true;
+            EffectHost h = EffectHost.Ensure(Services.Service.Instance.levelManager.player);
+            var inventory = h.owner.playerComponents.inventory.upgrade;
+            var ordered = inventory.upgrades.Select(u => u == null ? null : u.reference).ToArray();
+            var levels = inventory.upgrades.Select(u => u == null ? 0 : u.level).ToArray();
+            var health = h.owner.health.currentHealth;
+            var fission = h.fissionTime;
+            try
+            {
+                Clear(h);
+                Equip(h, Gift.Fission, 0);
+                Equip(h, Gift.Regeneration, 1);
+                var shield = h.owner.health.shield;
+                shield.Add(new object(), 100, null);
+                double full = shield.amount;
+                float countdown = h.fissionTime, start = h.time;
+                shield.Consume(20);
+                var wait = Wait(h, 3);
+                while (wait.MoveNext()) yield return wait.Current;
+                Check(Math.Abs(countdown - h.fissionTime - (h.time - start)) < .01f, "Fission countdown falls by the waited seconds");
+                // At level 2, 75% of the 20-point loss is refilled at 5 points per second.
+                Check(Math.Abs(full - 5 - shield.amount) < .01, "Regeneration L2 refills 15 of a 20 shield loss within 3 s");
+            }
+            finally
+            {
+                Clear(h);
+                for (int i = 0; i < ordered.Length; i++) if (ordered[i] != null) { inventory.EquipAt(ordered[i], i); inventory.upgrades[i].SetLevel(levels[i]); }
+                h.Refresh(); h.owner.stat.Update(); h.owner.health.SetCurrentHealth(health); h.fissionTime = fission;
+                running = false;
+                Debug.Log("INTEGRATION RUN COMPLETE (upgrades, health and fission restored)");
+            }
+        }
+
         internal static void SaveProbe()
         {
             var level = Services.Service.Instance.levelManager;
             EffectHost h = EffectHost.Ensure(level.player);
             // Finding all three gifts marks the run after the restart, so this branch only
             // verifies.
-            if (h.Has(Gift.Ossification) && h.Has(Gift.BlackSun) && h.Has(Gift.Fate))
+            if (h.Has(Gift.Ossification) && h.Has(Gift.BlackSun) && h.Has(Gift.Deadweight))
             {
                 Check(h.revivals == 3 && h.awakenings == 2 && h.destroyed == 7, "saved counters restored after process restart");
-                Check(h.Level(Gift.Ossification) == 1 && h.Level(Gift.BlackSun) == 1 && h.Level(Gift.Fate) == 1, "three custom references restored after process restart");
+                Check(h.Level(Gift.Ossification) == 1 && h.Level(Gift.BlackSun) == 1 && h.Level(Gift.Deadweight) == 1, "three custom references restored after process restart");
                 Debug.Log("EXPANSION RESTART RESTORATION COMPLETE");
                 return;
             }
             Clear(h);
             Equip(h, Gift.Ossification, 0);
             Equip(h, Gift.BlackSun, 1);
-            Equip(h, Gift.Fate, 2);
+            Equip(h, Gift.Deadweight, 2);
             h.revivals = 3;
             h.awakenings = 2;
             h.destroyed = 7;

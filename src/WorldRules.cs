@@ -93,7 +93,7 @@ namespace FanDarkAbilities
                 {
                     // The slow factor is 1 − 0.4 × power, floored at 0.05. Power 1 gives 0.6,
                     // power 2 gives 0.2, and power 3 would give −0.2, which is clamped to 0.05.
-                    enemy.chronometer.master.AttachTimeScale(h, Mathf.Max(0.05f, 1f - 0.4f * h.Power(Gift.TimeExchange)));
+                    enemy.chronometer.master.AttachTimeScale(h, Mathf.Max(0.05f, 1f - 0.4f * (float)h.Power(Gift.TimeExchange)));
                     slowed[enemy] = h;
                 }
                 else if (slowed.ContainsKey(enemy))
