@@ -392,7 +392,7 @@ namespace FanDarkAbilities
             else owner.Attack(target, ref d);
         }
 
-        public void Burst(Vector3 pos, float radius, double damage, string key, bool stun)
+        public void Burst(Vector3 pos, float radius, double damage, string key, bool stun = false)
         {
             FanEffect.Flash(this, pos, stun ? Color.white : new Color(.4f, .7f, 1), radius);
             foreach (var target in Enemies().Where(e => Vector3.Distance(e.transform.position, pos) <= radius))

@@ -46,13 +46,13 @@ namespace FanDarkAbilities
             // exception is thrown again, so the game never runs with only part of the mod patched
             // in.
             try { harmony.PatchAll(); }
-            catch (Exception e) { harmony.UnpatchSelf(); Logger.LogError("Patch registration failed: " + e); throw; }
+            catch (Exception e) { harmony.UnpatchAll(harmony.Id); Logger.LogError("Patch registration failed: " + e); throw; }
             Logger.LogInfo("Fan abilities 0.3.2 development build loaded.");
         }
 
         void OnDestroy()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
         }
 
         void Update()

@@ -1,0 +1,135 @@
+// Stand-in for the game (Characters.Operations: attacks, summons and grabs run by an owner), written from this plug-in's callers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Characters.Operations
+{
+    // One step of an action, run for its owner.
+    public abstract class CharacterOperation : MonoBehaviour
+    {
+        public abstract void Run(Character owner);
+
+        // Live characters hostile to the owner, and (for the player's side) decoy targets that are not characters.
+        protected static IEnumerable<(ITarget target, Bounds bounds)> Targets(Character owner)
+        {
+            foreach (var c in FindObjectsOfType<Character>())
+                if (c.gameObject.activeInHierarchy && c.health != null && !c.health.dead && c.collider != null && owner.IsHostileTo(c))
+                    yield return (c, c.collider.bounds);
+            if (owner.type != Character.Type.Player && owner.type != Character.Type.PlayerMinion) yield break;
+            foreach (var t in FindObjectsOfType<Target>())
+                if (t.gameObject.activeInHierarchy && t.character == null && t.damageable != null && t.collider != null)
+                    yield return (t, t.collider.bounds);
+        }
+    }
+
+    // Hits the targets whose bounds meet its range (the owner's collider when it has none), nearest first.
+    public abstract class AttackOperation : CharacterOperation
+    {
+        public double baseDamage = 10;
+        public Damage.AttackType attackType = Damage.AttackType.Melee;
+        public Damage.MotionType motionType = Damage.MotionType.Basic;
+        public string key = "";
+        public int maxTargets = int.MaxValue;
+        [SerializeField] Collider2D _range;
+        public Collider2D range { get => _range; set => _range = value; }
+
+        protected int Attack(Character owner, Func<Bounds, Vector3, bool> accept, int limit)
+        {
+            if (owner == null || owner.health.dead) return 0;
+            var area = _range != null ? _range.bounds : owner.collider.bounds;
+            var origin = owner.transform.position;
+            int hits = 0;
+            foreach (var (target, bounds) in Targets(owner).OrderBy(t => (t.bounds.center - origin).sqrMagnitude).ToArray())
+            {
+                if (hits >= Math.Min(limit, maxTargets)) break;
+                if (!area.Intersects(bounds) || !accept(area, bounds.center)) continue;
+                var damage = owner.stat.GetDamage(baseDamage, bounds.center, owner.stat.GetAdaptiveForceAttribute(), attackType, motionType, key);
+                if (owner.Attack(target, ref damage)) hits++;
+            }
+            return hits;
+        }
+
+        protected static bool Ahead(Character owner, Vector3 point) =>
+            (point.x - owner.transform.position.x) * (owner.lookingDirection == Character.LookingDirection.Right ? 1 : -1) >= 0;
+    }
+}
+
+namespace Characters.Operations.Attack
+{
+    public class InstantAttack : AttackOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner) { Attack(owner, (area, p) => true, int.MaxValue); }
+    }
+
+    // Only what lies on the side the owner faces.
+    public class SweepAttack : AttackOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner) { Attack(owner, (area, p) => Ahead(owner, p), int.MaxValue); }
+    }
+
+    // Only what lies at least innerRadius from the range's centre.
+    public class RingAttack : AttackOperation
+    {
+        public float innerRadius = 1;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner) { Attack(owner, (area, p) => Vector2.Distance(area.center, p) >= innerRadius, int.MaxValue); }
+    }
+
+    // The first target ahead of the owner only.
+    public class CastAttack : AttackOperation
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner) { Attack(owner, (area, p) => Ahead(owner, p), 1); }
+    }
+}
+
+namespace Characters.Operations.Summon
+{
+    // Summons a minion character at the owner, on the owner's side, that expires after lifeTime.
+    public class SummonMinion : CharacterOperation
+    {
+        public string minionName = "Minion";
+        public double health = 30;
+        public float lifeTime = 10;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+            if (owner == null) return;
+            bool players = owner.type == Character.Type.Player || owner.type == Character.Type.PlayerMinion;
+            var minion = Character.Create(minionName, players ? Character.Type.PlayerMinion : Character.Type.Enemy, health, owner.transform.position);
+            var m = minion.gameObject.AddComponent<Minion>();
+            m.lifeTime = lifeTime;
+            m.leader = new Minion.Leader { player = owner };
+        }
+    }
+}
+
+namespace Characters.Operations.GrabBorad
+{
+    // Puts the hostile characters within range (the owner's collider when it has none) on the grab board.
+    public class AddToGrabBoard : CharacterOperation
+    {
+        [SerializeField] Character _owner;
+        [SerializeField] Collider2D _range;
+        public readonly List<Character> board = new List<Character>();
+        public Collider2D range { get => _range; set => _range = value; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Run(Character owner)
+        {
+            _owner = owner;
+            board.Clear();
+            if (owner == null) return;
+            var area = _range != null ? _range.bounds : owner.collider.bounds;
+            foreach (var (target, bounds) in Targets(owner))
+                if (target.character != null && area.Intersects(bounds)) board.Add(target.character);
+        }
+    }
+}
