@@ -79,6 +79,8 @@ namespace FanDarkAbilities
                 Clear(h);
                 Equip(h, Gift.Fission, 0);
                 Equip(h, Gift.Regeneration, 1);
+                // The new upgrades take part in the frames from the next one on.
+                yield return null;
                 var shield = h.owner.health.shield;
                 shield.Add(new object(), 100, null);
                 double full = shield.amount;
