@@ -35,10 +35,7 @@ namespace BepInEx
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         void Write(string level, object data) => Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 
     /// <summary>Base of a plug-in component. Config and Logger are ready when the constructor ends, before Awake.</summary>
@@ -52,7 +49,7 @@ namespace BepInEx
         {
             Info = GetType().GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
             Logger = new ManualLogSource(Info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true, Info);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"));
         }
     }
 }

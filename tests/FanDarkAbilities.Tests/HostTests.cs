@@ -26,7 +26,7 @@ namespace FanDarkAbilities.Tests
             Assert.Contains("development build loaded", log);
             Assert.DoesNotContain("PASS", log);
             var config = File.ReadAllText(World.ConfigFile(Path.Combine(folder, "BepInEx", "config")));
-            Assert.Contains("VerificationHotkeys = false", config);
+            Assert.Contains("VerificationHotkeys = False", config);
             Assert.Contains("ShieldPerSecond = 5", config);
             var _ = World.Player;
             Plugin.Rate.Value = 1000; Assert.Equal(100f, Plugin.Rate.Value);
