@@ -34,6 +34,10 @@ namespace FanDarkAbilities.Tests
             }
         }
 
+        // The patches go in before any test runs stand-in code.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Load() { var _ = Player; }
+
         public static string ConfigFile(string folder) =>
             Path.Combine(folder, typeof(Plugin).GetCustomAttributes(typeof(BepInEx.BepInPlugin), false).Cast<BepInEx.BepInPlugin>().Single().GUID + ".cfg");
 
