@@ -141,11 +141,11 @@ namespace Characters.Abilities.Statuses
         internal override float baseDuration => 3;
     }
 
-    // Keeps the owner from acting until it ends or the owner is hit.
+    // Keeps the owner from starting actions (the one running goes on) until it ends or the owner is hit.
     public class Freeze : StatusEffect
     {
         internal override float baseDuration => 3;
-        protected override void OnStart() { owner.CancelAction(); owner.health.onTookDamage += OnTookDamage; }
+        protected override void OnStart() { owner.health.onTookDamage += OnTookDamage; }
         protected override void OnStop() { owner.health.onTookDamage -= OnTookDamage; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
