@@ -13,7 +13,7 @@ namespace FanDarkAbilities.Tests
     // Jobs 14 to 18 (heals, statuses, kills, actions, timed effects and rooms) as the player meets them, and the room reset.
     public class Jobs14to18Tests : IDisposable
     {
-        readonly List<UnityEngine.Object> made = new List<UnityEngine.Object>();
+        readonly List<GameObject> made = new List<GameObject>();
         readonly int exceptions = Engine.Exceptions.Count;
         static Character P => World.Player;
         static double Attack => P.stat.GetFinal(Stat.Kind.PhysicalAttackDamage);
@@ -29,16 +29,15 @@ namespace FanDarkAbilities.Tests
 
         public void Dispose()
         {
-            foreach (var o in made) if (o != null) UnityEngine.Object.Destroy(o is Component c ? c.gameObject : o);
+            World.Hold();
+            var inventory = P.playerComponents.inventory;
+            inventory.quintessence.items[0] = null;
+            if (inventory.weapon.currentIndex != 0) { inventory.weapon.ResetSwapCooldown(); inventory.weapon.NextWeapon(); }
+            inventory.weapon.ResetSwapCooldown();
+            foreach (var o in made) if (o != null) UnityEngine.Object.Destroy(o);
             foreach (var e in UnityEngine.Object.FindObjectsOfType<FanEffect>()) UnityEngine.Object.Destroy(e.gameObject);
             foreach (var d in UnityEngine.Object.FindObjectsOfType<FanDummy>()) UnityEngine.Object.Destroy(d.gameObject);
             Engine.FlushDestroyed();
-            var inventory = P.playerComponents.inventory;
-            inventory.quintessence.items[0] = null;
-            inventory.weapon.polymorph = null;
-            if (inventory.weapon.currentIndex != 0) { inventory.weapon.ResetSwapCooldown(); inventory.weapon.NextWeapon(); }
-            inventory.weapon.ResetSwapCooldown();
-            World.Hold();
             P.transform.position = Vector3.zero;
             P.status.RemoveStun();
             P.health.SetCurrentHealth(P.health.maximumHealth);
@@ -195,6 +194,78 @@ namespace FanDarkAbilities.Tests
             var swapped = Enemy(-1);
             Assert.True(Act(ActionType.BasicAttack).TryStart());
             Assert.Equal(15, Lost(swapped), 3);
+        }
+
+        [Fact]
+        public void Job18TimedEffects()
+        {
+            Room();
+            World.Hold(Gift.Judgment);
+            var foe = Enemy(3);
+            Host.Program.Run(1.2f);
+            Assert.Equal(12, Lost(foe), 3);
+
+            World.Hold(Gift.Scarecrow, Gift.Necromancy);
+            var attack = Attack;
+            Host.Program.Run(2);
+            var decoy = UnityEngine.Object.FindObjectsOfType<FanDummy>().Single();
+            P.transform.position = decoy.transform.position;
+            Assert.True(Act(ActionType.BasicAttack).TryStart());
+            Host.Program.Run(.25f);
+            Assert.Equal(attack + .2, Attack, 6);
+            Assert.Equal(0, Count("Ghost"));
+            P.transform.position = Vector3.zero;
+
+            World.Hold(Gift.MilkyWay);
+            attack = Attack;
+            var essence = Characters.Gear.Quintessences.Quintessence.Create("Essence", 2, 100);
+            made.Add(essence.gameObject);
+            Assert.True(P.playerComponents.inventory.quintessence.TryEquip(essence));
+            Assert.True(essence.Use());
+            Host.Program.Run(.25f);
+            Assert.Equal(attack + .1, Attack, 6);
+            Host.Program.Run(1.2f);
+            Assert.Equal(attack, Attack, 6);
+
+            Room();
+            World.Hold(Gift.Abyss);
+            var other = Characters.Character.CreatePlayer("Other", 100, null, null);
+            made.Add(other.gameObject);
+            try
+            {
+                other.playerComponents.inventory.upgrade.EquipAt(UpgradeResource.instance.upgradeReferences.Single(r => r.name == "FanFission"), 0);
+                other.GetComponent<EffectHost>().fissionTime = 2;
+                var health = P.health.currentHealth;
+                Host.Program.Run(1.9f);
+                Assert.False(other.health.dead);
+                Host.Program.Run(8.2f);
+                Assert.True(other.health.dead);
+                Assert.Equal(health - 10, P.health.currentHealth, 6);
+            }
+            finally { UnityEngine.Object.Destroy(other.gameObject); Engine.FlushDestroyed(); EffectHost.Player = World.Effects; }
+        }
+
+        [Fact]
+        public void NewRoomResetsCountersAndRerollsChaos()
+        {
+            Room();
+            var host = World.Hold(Gift.Necromancy);
+            var attack = Attack;
+            var foe = Enemy(1, 5);
+            Assert.True(Act(ActionType.BasicAttack).TryStart());
+            Host.Program.Run(.25f);
+            Assert.Equal(attack + .2, Attack, 6);
+            Room();
+            Host.Program.Run(.25f);
+            Assert.Equal(attack, Attack, 6);
+
+            World.Hold(Gift.Chaos, Gift.TrueChaos);
+            var picks = host.ActiveSummary();
+            Room();
+            Assert.Equal(picks, host.ActiveSummary());
+            Levels.EnterGate(Level.Map.Instance.GetComponentsInChildren<Level.Gate>().First());
+            Host.Program.Run(1f / 60);
+            Assert.NotEqual(picks, host.ActiveSummary());
         }
     }
 }
