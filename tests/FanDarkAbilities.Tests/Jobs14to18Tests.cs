@@ -159,8 +159,16 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(2, dash.cooldown.maxStack);
             var weapon = P.playerComponents.inventory.weapon.current;
             weapon.category = Characters.Gear.Weapons.Weapon.Category.Speed;
-            try { Assert.True(Act(ActionType.JumpAttack).TryStart()); }
-            finally { weapon.category = Characters.Gear.Weapons.Weapon.Category.Balance; }
+            P.movement.isGrounded = false;
+            try
+            {
+                Assert.True(Act(ActionType.JumpAttack).TryStart());
+                Host.Program.Run(.1f);
+                Assert.Equal(20, Lost(foe), 3);
+                P.movement.isGrounded = true;
+                Host.Program.Run(1f / 60);
+            }
+            finally { weapon.category = Characters.Gear.Weapons.Weapon.Category.Balance; P.movement.isGrounded = true; }
             Assert.True(foe.status.stuned);
             Assert.Equal(20 + 18, Lost(foe), 3);
             var skill = Act(ActionType.Skill);
