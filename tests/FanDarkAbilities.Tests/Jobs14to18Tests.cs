@@ -14,7 +14,7 @@ namespace FanDarkAbilities.Tests
     public class Jobs14to18Tests : IDisposable
     {
         readonly List<GameObject> made = new List<GameObject>();
-        readonly int exceptions = Engine.Exceptions.Count;
+        readonly int exceptions;
         static Character P => World.Player;
         static double Attack => P.stat.GetFinal(Stat.Kind.PhysicalAttackDamage);
         static Level.LevelManager Levels => Services.Service.Instance.levelManager;
@@ -26,6 +26,8 @@ namespace FanDarkAbilities.Tests
         static int Count(string key) => UnityEngine.Object.FindObjectsOfType<FanEffect>().Count(e => e.key == key);
         static Characters.Actions.Action Act(ActionType type) => P.actions.First(a => a.type == type);
         static bool Give(Character from, Character to, Kind kind) => from.GiveStatus(to, new CharacterStatus.ApplyInfo(kind));
+
+        public Jobs14to18Tests() { var _ = World.Player; exceptions = Engine.Exceptions.Count; }
 
         public void Dispose()
         {
@@ -67,9 +69,9 @@ namespace FanDarkAbilities.Tests
             var stunner = Enemy(30);
             Assert.False(Give(stunner, P, Kind.Stun));
             Assert.False(P.status.stuned);
-            UnityEngine.Random.InitState(4);
+            UnityEngine.Random.InitState(4); // Coma's 50% early release does not fire
             Assert.True(Give(P, stunner, Kind.Stun));
-            Assert.Equal(4, stunner.status.stun.remainTime, 3);
+            Assert.Equal(4, stunner.status.stun.remainTime, 3); // 2 s doubled
             var poisoned = Enemy(50);
             for (int i = 0; i < 4; i++) Give(P, poisoned, Kind.Poison);
             Assert.Equal(3, poisoned.GetComponent<EnemyMark>().poisonStacks);
@@ -82,7 +84,7 @@ namespace FanDarkAbilities.Tests
             frozen.AddAction(swing);
             Assert.True(swing.TryStart());
             Give(P, frozen, Kind.Freeze);
-            Assert.Null(frozen.runningMotion);
+            Assert.Null(frozen.runningMotion); // Cold cancelled the enemy's swing
             Host.Program.Run(.5f);
             Assert.True(Lost(burning) >= 16, "Fever ticks burns about ten times as often: " + Lost(burning));
             var dying = Enemy(20, 3); var near = Enemy(21);
@@ -92,13 +94,13 @@ namespace FanDarkAbilities.Tests
             Assert.True(dying.health.dead);
             Assert.True(near.status.burning);
             Assert.True(Lost(near) >= 12);
-            Assert.Equal(3 * 1.75, Lost(poisoned), 3);
+            Assert.Equal(3 * 1.75, Lost(poisoned), 3); // one poison tick inside the swamp
             Host.Program.Run(2.1f);
             Assert.False(frozen.status.freezed);
-            Assert.Equal(24, Lost(frozen), 3);
+            Assert.Equal(24, Lost(frozen), 3); // Cold's thaw burst, 8 x level 3
             var bleeding = Enemy(60);
             var health = P.health.currentHealth;
-            UnityEngine.Random.InitState(5);
+            UnityEngine.Random.InitState(5); // InternalBleeding's 33% health cost fires
             Give(P, bleeding, Kind.Wound); Give(P, bleeding, Kind.Wound);
             Assert.Equal(15 * 2.2, Lost(bleeding), 3);
             Assert.Equal(health - 1, P.health.currentHealth, 6);
@@ -107,7 +109,7 @@ namespace FanDarkAbilities.Tests
             Give(P, ice, Kind.Freeze);
             Assert.True(Act(ActionType.BasicAttack).TryStart());
             Assert.True(ice.status.freezed);
-            Assert.Equal(10 * .85 * 2, Lost(ice), 3);
+            Assert.Equal(10 * .85 * 2, Lost(ice), 3); // Frostbite: -15%, x2 on frozen
         }
 
         [Fact]
@@ -128,10 +130,10 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(maximum + 10, P.health.maximumHealth, 6);
             Assert.Equal(80, P.health.currentHealth, 6);
             var bled = Enemy(30, 20);
-            UnityEngine.Random.InitState(4);
+            UnityEngine.Random.InitState(4); // the bleed's 33% health cost does not fire
             Give(P, bled, Kind.Wound); Give(P, bled, Kind.Wound);
             Assert.True(bled.health.dead);
-            Assert.Equal(81, P.health.currentHealth, 6);
+            Assert.Equal(81, P.health.currentHealth, 6); // a bleed kill heals 1
             Host.Program.Run(.25f);
             Assert.Equal(attack + .4, Attack, 6);
         }
@@ -144,14 +146,14 @@ namespace FanDarkAbilities.Tests
             var foe = Enemy(5);
             Assert.True(Act(ActionType.BasicAttack).TryStart());
             Assert.True(Act(ActionType.JumpAttack).TryStart());
-            Assert.Equal(1, Count("Wind"));
+            Assert.Equal(1, Count("Wind")); // at most one gust per 0.12 s
             Host.Program.Run(.2f);
             Assert.True(Act(ActionType.JumpAttack).TryStart());
             Host.Program.Run(.6f);
-            Assert.Equal(20, Lost(foe), 3);
+            Assert.Equal(20, Lost(foe), 3); // two gusts of 10
             var dash = Act(ActionType.Dash);
             Assert.Equal(3, dash.cooldown.maxStack);
-            UnityEngine.Random.InitState(2);
+            UnityEngine.Random.InitState(2); // Raid's 50% refill fires
             Assert.True(dash.TryStart());
             Assert.Equal(3, dash.cooldown.stacks);
 
@@ -169,7 +171,7 @@ namespace FanDarkAbilities.Tests
                 Host.Program.Run(1f / 60);
             }
             finally { weapon.category = Characters.Gear.Weapons.Weapon.Category.Balance; P.movement.isGrounded = true; }
-            Assert.True(foe.status.stuned);
+            Assert.True(foe.status.stuned); // the landing shock, 18
             Assert.Equal(20 + 18, Lost(foe), 3);
             var skill = Act(ActionType.Skill);
             for (int i = 0; i < 10; i++) { skill.cooldown.stacks = 1; Assert.True(skill.TryStart()); }
@@ -184,7 +186,7 @@ namespace FanDarkAbilities.Tests
             Assert.True(skill.StartCharging());
             Host.Program.Run(2.5f);
             Assert.True(Act(ActionType.BasicAttack).TryStart());
-            Assert.InRange(Lost(target), 24.9, 25.1);
+            Assert.InRange(Lost(target), 24.9, 25.1); // 2.5 s of charge: +50%
             Assert.True(skill.StopCharging());
             Assert.Equal(1, Count("Conductor"));
 
@@ -192,7 +194,7 @@ namespace FanDarkAbilities.Tests
             World.Hold();
             weapons.NextWeapon();
             Assert.True(weapons.remainSwapCooldown > 0);
-            World.Hold(Gift.Storm, Gift.Guillotine);
+            World.Hold(Gift.Storm, Gift.Guillotine); // the running swap cooldown no longer stops a swap; each costs 7
             var health = P.health.currentHealth;
             weapons.NextWeapon(); weapons.NextWeapon();
             Assert.Equal(1, weapons.currentIndex);
@@ -201,7 +203,7 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(2, Count("Storm"));
             var swapped = Enemy(-1);
             Assert.True(Act(ActionType.BasicAttack).TryStart());
-            Assert.Equal(15, Lost(swapped), 3);
+            Assert.Equal(15, Lost(swapped), 3); // +50% after a swap
         }
 
         [Fact]
@@ -211,7 +213,7 @@ namespace FanDarkAbilities.Tests
             World.Hold(Gift.Judgment);
             var foe = Enemy(3);
             Host.Program.Run(1.2f);
-            Assert.Equal(12, Lost(foe), 3);
+            Assert.Equal(12, Lost(foe), 3); // the first lightning, 1 s into the room
 
             World.Hold(Gift.Scarecrow, Gift.Necromancy);
             var attack = Attack;
@@ -221,7 +223,7 @@ namespace FanDarkAbilities.Tests
             Assert.True(Act(ActionType.BasicAttack).TryStart());
             Host.Program.Run(.25f);
             Assert.Equal(attack + .2, Attack, 6);
-            Assert.Equal(0, Count("Ghost"));
+            Assert.Equal(0, Count("Ghost")); // a decoy hit is no kill
             P.transform.position = Vector3.zero;
 
             World.Hold(Gift.MilkyWay);
@@ -231,10 +233,11 @@ namespace FanDarkAbilities.Tests
             Assert.True(P.playerComponents.inventory.quintessence.TryEquip(essence));
             Assert.True(essence.Use());
             Host.Program.Run(.25f);
-            Assert.Equal(attack + .1, Attack, 6);
+            Assert.Equal(attack + .1, Attack, 6); // 100 essence damage, until the essence is ready (2 s / 1.75)
             Host.Program.Run(1.2f);
             Assert.Equal(attack, Attack, 6);
 
+            // Abyss drains the player 10 s into a room; Fission is held by a second player, whose countdown kills it.
             Room();
             World.Hold(Gift.Abyss);
             var other = Characters.Character.CreatePlayer("Other", 100, null, null);
