@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Characters;
 using Characters.Gear.Upgrades;
@@ -9,21 +10,25 @@ using Act = Characters.Actions.Action;
 namespace FanDarkAbilities.Tests
 {
     // Jobs 9 to 13: Regeneration, stat gifts, outgoing and incoming damage, lethal hits, with the rules they rest on.
-    public class Jobs09to13Tests
+    public class Jobs09to13Tests : IDisposable
     {
         static Character P => World.Player;
         static double Final(Stat.Kind kind) => P.stat.GetFinal(kind);
+        readonly List<Component> made = new List<Component>();
+        readonly int errors = Engine.Exceptions.Count;
 
-        static Character Foe(double health = 1000, float x = 1) => Character.Create("Foe", Character.Type.Enemy, health, new Vector3(x, 0, 0));
+        T Made<T>(T thing) where T : Component { made.Add(thing); return thing; }
+        Character Foe(double health = 1000, float x = 1) => Made(Character.Create("Foe", Character.Type.Enemy, health, new Vector3(x, 0, 0)));
 
-        // Gives the player back no gifts, full health and no shield, and removes what a test made.
-        static void Clean(params Component[] made)
+        // After each test, passed or not: no gifts, full health, no shield, and what the test made is gone.
+        public void Dispose()
         {
             World.Hold();
             foreach (var m in made) if (m != null) UnityEngine.Object.Destroy(m.gameObject);
             Engine.FlushDestroyed();
             P.health.shield.Consume(P.health.shield.amount);
             P.health.SetCurrentHealth(P.health.maximumHealth);
+            Assert.Equal(errors, Engine.Exceptions.Count);
         }
 
         // What the character lost (health and shield) while that ran.
@@ -63,7 +68,6 @@ namespace FanDarkAbilities.Tests
             Host.Program.Run(2);
             Assert.Equal(0, P.health.shield.amount);
             Assert.Equal(1, Final(Stat.Kind.PhysicalAttackDamage), 6);
-            Clean(foe);
         }
 
         [Fact]
@@ -83,7 +87,8 @@ namespace FanDarkAbilities.Tests
             P.health.shield.Consume(20);
             Host.Program.Run(1);
             Assert.Equal(25, P.health.shield.amount, 1);
-            Clean();
+            World.Hold();
+            Engine.FlushDestroyed();
             Assert.Empty(P.GetComponentsInChildren<Regeneration>());
         }
 
@@ -102,8 +107,16 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(0, Final(Stat.Kind.KnockbackResistance));
             Assert.Equal(0, Final(Stat.Kind.StunResistance));
             Assert.Equal(37.5, P.health.maximumHealth, 6);
-            Clean();
+            World.Hold();
             Assert.Equal(100, P.health.maximumHealth, 6);
+            // MilkyWay: 0.1% attack per point of essence damage dealt.
+            World.HoldAt((Gift.MilkyWay, 3));
+            var foe = Foe(100000);
+            var essence = Made(Characters.Gear.Quintessences.Quintessence.Create("Star", 30, 400));
+            Assert.True(P.playerComponents.inventory.quintessence.TryEquip(essence));
+            Assert.Equal(400, Lost(foe, () => Assert.True(essence.Use())), 6);
+            Host.Program.Run(.25f);
+            Assert.Equal(1.4, Final(Stat.Kind.PhysicalAttackDamage), 6);
         }
 
         [Fact]
@@ -114,7 +127,6 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(.2, Final(Stat.Kind.SkillCooldownSpeed), 6);
             // Doppelganger's halving, doubled, would leave nothing: the health factor stops at 0.05.
             Assert.Equal(5, P.health.maximumHealth, 6);
-            Clean();
         }
 
         [Fact]
@@ -123,7 +135,7 @@ namespace FanDarkAbilities.Tests
             World.HoldAt((Gift.Harmony, 3), (Gift.Intimidation, 1), (Gift.Frostbite, 1), (Gift.Deadweight, 1), (Gift.Decay, 1),
                 (Gift.Legion, 3), (Gift.Marksman, 3), (Gift.Humility, 1), (Gift.InternalBleeding, 1));
             var foe = Foe(100000);
-            var imp = Character.Create("Imp", Character.Type.PlayerMinion, 30, Vector3.zero);
+            var imp = Made(Character.Create("Imp", Character.Type.PlayerMinion, 30, Vector3.zero));
             int empty = P.playerComponents.inventory.item.items.Count(i => i == null);
             // Harmony 60% (equal attacks), Intimidation 7.5% (hitbox height 1), Frostbite -15%, Deadweight 50% per empty slot.
             double melee = Swing(foe);
@@ -141,11 +153,10 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(melee * 2 * 2.2, Swing(foe), 6);
             weapon.rarity = rarity;
             Assert.True(foe.status.freezed);
-            Clean(foe, imp);
         }
 
         [Fact]
-        public void OutgoingDamageFollowsDashesChargesSwapsStunsAndMarks()
+        public void OutgoingDamageFollowsDashesChargesSwapsAndStuns()
         {
             var host = World.HoldAt((Gift.Raid, 3), (Gift.Tortoise, 1), (Gift.Guillotine, 1), (Gift.Coma, 1), (Gift.Fission, 1));
             var foe = Foe(100000);
@@ -174,7 +185,6 @@ namespace FanDarkAbilities.Tests
             Host.Program.Run(2);
             Assert.Equal(30 * 1.28, Hit(P, foe), 2);
             host.fissionTime = fission;
-            Clean(foe);
         }
 
         [Fact]
@@ -193,7 +203,6 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(0, Swing(foe));
             Assert.True(foe.status.freezed);
             weapon.rarity = rarity;
-            Clean(foe);
         }
 
         [Fact]
@@ -201,7 +210,7 @@ namespace FanDarkAbilities.Tests
         {
             var foe = Foe(1000, 2.2f);
             var bomb = new GameObject("Bomb");
-            var attack = bomb.AddComponent<Characters.Operations.Attack.InstantAttack>();
+            var attack = Made(bomb.AddComponent<Characters.Operations.Attack.InstantAttack>());
             var range = bomb.AddComponent<BoxCollider2D>();
             range.size = new Vector2(3, 2);
             attack.range = range;
@@ -210,7 +219,6 @@ namespace FanDarkAbilities.Tests
             World.HoldAt((Gift.BigBang, 3));
             Assert.Equal(10 * 1.75, Lost(foe, () => attack.Run(P)), 6);
             Assert.Equal(Vector3.one, range.transform.localScale);
-            Clean(foe, attack);
         }
 
         [Fact]
@@ -229,7 +237,8 @@ namespace FanDarkAbilities.Tests
             Assert.True(Lost(foe, () => Hit(foe, P)) > 0);
             Assert.True(foe.status.stuned);
             Assert.Equal(1, foe.GetComponent<EnemyMark>().penance);
-            Clean(foe);
+            // A marked foe takes 15% more from the player's hits.
+            Assert.Equal(10 * Final(Stat.Kind.PhysicalAttackDamage) * 1.15, Hit(P, foe), 6);
         }
 
         [Fact]
@@ -244,7 +253,6 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(15, Swing(foe), 6);
             Host.Program.Run(3.1f);
             Assert.Equal(10, Swing(foe), 6);
-            Clean(foe);
         }
 
         [Fact]
@@ -261,7 +269,6 @@ namespace FanDarkAbilities.Tests
             Host.Program.Run(2f / 60);
             Assert.Equal(3, Final(Stat.Kind.PhysicalAttackDamage), 6);
             Assert.Equal(5, Hit(foe, P), 6);
-            Clean(foe);
         }
 
         [Fact]
@@ -282,7 +289,6 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(1.75, Final(Stat.Kind.MagicAttackDamage), 6);
             Host.Program.Run(5.3f);
             Assert.Equal(1, Final(Stat.Kind.PhysicalAttackDamage), 6);
-            Clean(foe);
         }
 
         [Fact]
@@ -310,7 +316,6 @@ namespace FanDarkAbilities.Tests
             P.health.SetCurrentHealth(P.health.maximumHealth);
             Assert.Equal(10 * (1 + .15 * host.revivals), Hit(foe, P), 6);
             host.revivals = revivals;
-            Clean(foe);
         }
     }
 }
