@@ -34,7 +34,7 @@ namespace Characters
             string key, double multiplier, double adder, double criticalChance, double criticalDamageMultiplier, double stoppingPower,
             bool canCritical, bool @null, double forceX, double forceY, short priority)
         {
-            this.attacker = new Attacker { character = attacker };
+            this.attacker = new Attacker { character = attacker, trap = attacker != null && attacker.type == Character.Type.Trap ? attacker : null };
             this.@base = @base; this.hitPoint = hitPoint; this.attribute = attribute; this.attackType = attackType; this.motionType = motionType;
             this.key = key ?? ""; this.multiplier = multiplier; this.adder = adder; this.criticalChance = criticalChance;
             this.criticalDamageMultiplier = criticalDamageMultiplier; this.stoppingPower = stoppingPower;
