@@ -228,9 +228,8 @@ namespace FanDarkAbilities.Tests
             var foe = Foe();
             // PlateArmor halves the first hits, WyvernHead adds 25%, Necrosis 60% from a poisoned attacker.
             Assert.Equal(6.25, Hit(foe, P), 6);
-            var trap = new Damage(null, 10, P.transform.position, Damage.Attribute.Fixed, Damage.AttackType.Additional, Damage.MotionType.Basic, "spikes", 1, 0, 0, 1, 1, false, false, 0, 0, 0);
-            trap.attacker.trap = P.transform;
-            Assert.Equal(0, Lost(P, () => P.health.TakeDamage(ref trap, out _)));
+            var spikes = Made(Character.Create("Spikes", Character.Type.Trap, 1, Vector3.zero));
+            Assert.Equal(0, Hit(spikes, P));
             P.GiveStatus(foe, new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Poison));
             Assert.Equal(10, Hit(foe, P), 6);
             // The third hit taken within 10 s: Penance's burst strikes and stuns the foe and marks it.
