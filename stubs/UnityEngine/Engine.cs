@@ -18,8 +18,8 @@ namespace UnityEngine
         internal static List<GuiItem> drawing = new List<GuiItem>();
         static List<GuiItem> drawn = new List<GuiItem>();
 
-        /// <summary>One thing drawn through GUI in a frame: Kind is "Label", "Box" or "Button".</summary>
-        public readonly record struct GuiItem(string Kind, Rect Rect, string Text);
+        /// <summary>One thing drawn through GUI in a frame: Kind is "Label", "Box" or "Button"; Color is a label's text colour.</summary>
+        public readonly record struct GuiItem(string Kind, Rect Rect, string Text, Color Color = default);
 
         /// <summary>Exceptions thrown by messages (Awake, Update, ...) and coroutines; each is also logged, and the frame goes on.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();

@@ -107,7 +107,7 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; } = new GUISkin();
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
-        public static void Label(Rect position, string text, GUIStyle style) => Engine.drawing.Add(new Engine.GuiItem("Label", position, text));
+        public static void Label(Rect position, string text, GUIStyle style) => Engine.drawing.Add(new Engine.GuiItem("Label", position, text, style.normal.textColor));
         public static void Box(Rect position, string text) => Engine.drawing.Add(new Engine.GuiItem("Box", position, text));
         public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         /// <summary>True during the one frame after the host called Engine.ClickButton(text).</summary>
