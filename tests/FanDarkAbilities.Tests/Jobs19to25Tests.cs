@@ -106,21 +106,22 @@ namespace FanDarkAbilities.Tests
             try
             {
                 var h = World.Hold(Gift.Void);
-                int empty = Inventory.item.items.IndexOf(null);
+                int empty = Inventory.item.items.IndexOf(null), bans = WorldRules.Banned.Count;
                 Assert.False(Inventory.item.Discard(empty));
                 int gold = Currency.gold.balance;
                 Currency.gold.Earn(5);
                 Assert.Equal(gold + 5, Currency.gold.balance);
-                Assert.Empty(WorldRules.Banned);
+                Assert.Equal(bans, WorldRules.Banned.Count);
 
                 Assert.True(Inventory.item.Discard(Discard(UnityEngine.Object.Instantiate(prefab))));
-                Assert.Equal(new[] { "Ring" }, WorldRules.Banned.ToArray());
+                Assert.Contains("Ring", WorldRules.Banned);
+                Assert.DoesNotContain("Ring(Clone)", WorldRules.Banned);
                 Assert.False(ring.available);
                 World.Hold();
                 Assert.True(ring.available);
                 h.destroyed = 0;
             }
-            finally { Restore(balances); Clean(ring, prefab); World.Hold(); }
+            finally { WorldRules.Banned.Remove("Ring(Clone)"); Restore(balances); Clean(ring, prefab); World.Hold(); }
         }
 
         // Job 20: with DeadChest, reward chests count as hardmode and about two in three open empty; chest loads draw
@@ -163,6 +164,7 @@ namespace FanDarkAbilities.Tests
                 Assert.Same(omen, hard.item);
                 Assert.Equal("LegendaryOmenChest", hard.animator.runtimeAnimatorController.name);
                 Clean(hard);
+                Assert.Same(plain, Services.Service.Instance.gearManager.GetItemToTake(new System.Random(1), Rarity.Rare));
             }
             finally { Clean(plain, banned, omen); World.Hold(); }
         }
@@ -176,24 +178,34 @@ namespace FanDarkAbilities.Tests
             int errors = Engine.Exceptions.Count;
             try
             {
-                var captive = new GameObject("Captive").AddComponent<Level.Npc.FieldNpcs.FieldNpc>();
-                var cage = new GameObject("Cage").AddComponent<Level.DestructibleObject>();
-                captive.Lock(cage);
-                var target = cage.gameObject.AddComponent<Target>();
-                target.damageable = cage;
-                var hit = Player.stat.GetDamage(10, cage.transform.position, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic, "test");
-                Assert.True(Player.Attack(target, ref hit));
-                Host.Program.Run(.1f);
-                Assert.True(captive == null);
-                Assert.Equal(1, h.sacrifices);
-
-                for (int i = 0; i < 6; i++)
+                void Rescue()
                 {
                     var npc = new GameObject("Prisoner").AddComponent<Level.Npc.RescuableNpc>();
                     npc.Rescue();
                     Host.Program.Run(.1f);
                     Assert.True(npc == null);
+                    Assert.False(npc.rescued);
                 }
+                void BreakCage()
+                {
+                    var captive = new GameObject("Captive").AddComponent<Level.Npc.FieldNpcs.FieldNpc>();
+                    var cage = new GameObject("Cage").AddComponent<Level.DestructibleObject>();
+                    captive.Lock(cage);
+                    var target = cage.gameObject.AddComponent<Target>();
+                    target.damageable = cage;
+                    var hit = Player.stat.GetDamage(10, cage.transform.position, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic, "test");
+                    Assert.True(Player.Attack(target, ref hit));
+                    Host.Program.Run(.1f);
+                    Assert.True(captive == null);
+                    Assert.False(captive.freed);
+                }
+                Rescue();
+                Assert.Equal(1, h.sacrifices);
+                BreakCage();
+                Assert.Equal(2, h.sacrifices);
+                for (int i = 0; i < 5; i++) Rescue();
+                Assert.Equal(6, h.sacrifices);
+                BreakCage();
                 Assert.Equal(6, h.sacrifices);
                 Assert.Equal(attack + 6 * .66, Attack, 6);
                 Assert.Equal(errors, Engine.Exceptions.Count);
@@ -224,6 +236,208 @@ namespace FanDarkAbilities.Tests
                 Assert.Equal(2.0, Player.stat.GetFinal(Stat.Kind.MagicAttackDamage), 6);
             }
             finally { Inventory.item.Discard(Inventory.item.items.IndexOf(item)); Restore(balances); Clean(inscription, enemy); Player.stat.Update(); }
+        }
+
+        // Job 23: TimeExchange slows enemies until it is lost; BlackHeart makes one dark enemy a room; WyvernHead and
+        // WyvernTail fuse into Wyvern and its reserve.
+        [Fact]
+        public void Job23_WorldRules()
+        {
+            var selector = Level.DarkEnemySelector.instance;
+            new Level.DarkEnemySelector(new Characters.Abilities.Darks.DarkAbilityConstructor());
+            var first = Enemy("Ghoul", true);
+            var second = Enemy("Imp", true);
+            var levels = Services.Service.Instance.levelManager;
+            try
+            {
+                World.Hold(Gift.TimeExchange, Gift.BlackHeart);
+                Host.Program.Run(.6f);
+                Assert.Equal(.6f, first.chronometer.master.timeScale, 4);
+                Assert.Single(new[] { first, second }, e => e.GetComponent<Characters.Abilities.Darks.DarkEnemy>().enabled);
+                Host.Program.Run(.6f);
+                Assert.Single(new[] { first, second }, e => e.GetComponent<Characters.Abilities.Darks.DarkEnemy>().enabled);
+                Clean(first, second);
+                levels.LoadMap();
+                (first, second) = (Enemy("Ghoul", true), Enemy("Imp", true));
+                Host.Program.Run(.6f);
+                Assert.Single(new[] { first, second }, e => e.GetComponent<Characters.Abilities.Darks.DarkEnemy>().enabled);
+
+                World.HoldAt((Gift.WyvernHead, 1), (Gift.WyvernTail, 1));
+                Host.Program.Run(.6f);
+                Assert.Equal(1f, first.chronometer.master.timeScale);
+                var names = Inventory.upgrade.upgrades.Where(u => u != null).Select(u => u.reference.name).OrderBy(n => n).ToArray();
+                Assert.Equal(new[] { Catalog.All[(int)Gift.Wyvern].id, "FanWyvernReserve" }, names);
+            }
+            finally { Level.DarkEnemySelector.instance = selector; Clean(first, second); World.Hold(); }
+        }
+
+        // Doppelganger puts a copy of the held weapon in the other slot, keeping the weapon there aside, and puts that
+        // very weapon back when the gift is lost.
+        [Fact]
+        public void DoppelgangerCopiesHeldWeaponAndRestoresTheOther()
+        {
+            var weapons = Inventory.weapon;
+            var held = weapons.current;
+            var other = weapons.next;
+            var reference = new WeaponReference { name = held.name, rarity = held.rarity };
+            GearResource.instance.weapons.Add(reference);
+            try
+            {
+                World.Hold(Gift.Doppelganger);
+                Host.Program.Run(.6f);
+                Assert.Same(held, weapons.current);
+                Assert.NotSame(other, weapons.next);
+                Assert.Equal(held.name, weapons.next.name);
+                Assert.False(other.gameObject.activeSelf);
+
+                World.Hold();
+                Host.Program.Run(.6f);
+                Assert.Same(held, weapons.current);
+                Assert.Same(other, weapons.next);
+                Assert.Equal(2, Player.GetComponentsInChildren<Weapon>(true).Length);
+            }
+            finally { Clean(reference); World.Hold(); }
+        }
+
+        // Genetic copies each weapon's first skill into its second slot, and losing it puts the weapon's own second skill
+        // back and destroys the copy.
+        [Fact]
+        public void GeneticCopiesFirstSkillAndReverts()
+        {
+            var weapon = Inventory.weapon.current;
+            var own = weapon.currentSkills.ToArray();
+            try
+            {
+                World.Hold(Gift.Genetic);
+                Host.Program.Run(.6f);
+                Assert.Equal("FanGeneticSkill", weapon.currentSkills[1].name);
+                Assert.Equal(own[0].key, weapon.currentSkills[1].key);
+                Assert.Contains(weapon.currentSkills[1].action, Player.actions);
+
+                World.Hold();
+                Host.Program.Run(.6f);
+                Assert.Equal(own, weapon.currentSkills);
+                Assert.DoesNotContain(weapon.GetComponentsInChildren<SkillInfo>(true), s => s.name == "FanGeneticSkill");
+            }
+            finally { World.Hold(); }
+        }
+
+        // Enchant shortens the cooldowns of held items; the earlier edits are undone before each tuning, so scans never
+        // compound, and losing Enchant restores the item.
+        [Fact]
+        public void EnchantTunesItemsWithoutCompounding()
+        {
+            var balances = Balances();
+            var item = Item.Create("Hourglass");
+            var trigger = item.gameObject.AddComponent<Characters.Abilities.Triggers.TriggerComponent>();
+            var cooldown = HarmonyLib.AccessTools.Field(trigger.GetType(), "_cooldownTime");
+            try
+            {
+                Assert.True(Inventory.item.TryEquip(item));
+                World.Hold(Gift.Enchant);
+                Host.Program.Run(.6f);
+                Assert.Equal(.5f, (float)cooldown.GetValue(trigger));
+                Host.Program.Run(1.5f);
+                Assert.Equal(.5f, (float)cooldown.GetValue(trigger));
+                World.Hold();
+                Host.Program.Run(.6f);
+                Assert.Equal(1f, (float)cooldown.GetValue(trigger));
+            }
+            finally { Inventory.item.Discard(Inventory.item.items.IndexOf(item)); Restore(balances); World.Hold(); }
+        }
+
+        // Job 24: what the run earned (counters, bans) is saved with each level save and comes back on a start of the
+        // same run; a new run (ResetAll) clears it.
+        [Fact]
+        public void Job24_RunStateSavedAndReset()
+        {
+            var save = Save.instance;
+            var kept = (save.randomSeed, save.chapter, save.stage, save.path, save.upgradeNames, save.upgradeLevels);
+            var balances = Balances();
+            var bans = WorldRules.Banned.ToArray();
+            var h = World.Hold(Gift.Void);
+            try
+            {
+                WorldRules.Banned.Clear();
+                Assert.True(Inventory.item.Discard(Discard(Item.Create("Ring"))));
+                Services.Service.Instance.levelManager.Save();
+                h.destroyed = 0; WorldRules.Banned.Clear();
+                RunState.Load(h);
+                Assert.Equal(1, h.destroyed);
+                Assert.Equal(new[] { "Ring" }, WorldRules.Banned.ToArray());
+
+                save.ResetAll();
+                Assert.Empty(WorldRules.Banned);
+                h.destroyed = 0;
+                RunState.Load(h);
+                Assert.Equal(0, h.destroyed);
+            }
+            finally
+            {
+                (save.randomSeed, save.chapter, save.stage, save.path, save.upgradeNames, save.upgradeLevels) = kept;
+                save.SaveAll(); RunState.Reset(); WorldRules.Banned.UnionWith(bans); h.destroyed = 0; Restore(balances); World.Hold();
+            }
+        }
+
+        // Load takes each saved field back into its own counter, and only for the run whose seed was saved.
+        [Fact]
+        public void RunStateFieldsComeBackInOrderForTheSameSeedOnly()
+        {
+            var save = Save.instance;
+            int seed = save.randomSeed;
+            var bans = WorldRules.Banned.ToArray();
+            var h = World.Hold();
+            try
+            {
+                WorldRules.Banned.Clear();
+                (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime) = (1, 2, 3, 4, 5, 123.5f);
+                WorldRules.Banned.Add("Ring");
+                RunState.Save();
+                (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime) = (0, 0, 0, 0, 0, 600);
+                WorldRules.Banned.Clear();
+                save.randomSeed = seed + 1;
+                RunState.Load(h);
+                Assert.Equal((0, 0, 0, 0, 0, 600f), (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime));
+                Assert.Empty(WorldRules.Banned);
+
+                save.randomSeed = seed;
+                RunState.Load(h);
+                Assert.Equal((1, 2, 3, 4, 5, 123.5f), (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime));
+                Assert.Equal(new[] { "Ring" }, WorldRules.Banned.ToArray());
+            }
+            finally
+            {
+                save.randomSeed = seed;
+                (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime) = (0, 0, 0, 0, 0, 600);
+                RunState.Reset(); WorldRules.Banned.UnionWith(bans);
+            }
+        }
+
+        // Job 25: the Fission countdown box shows the time left, red under a minute; F5 toggles the details panel.
+        [Fact]
+        public void Job25_HudCountdownAndDetails()
+        {
+            var h = World.Hold(Gift.Fission, Gift.Chaos);
+            float left = h.fissionTime;
+            try
+            {
+                h.fissionTime = 60;
+                Host.Program.Run(1f / 60);
+                var box = Engine.LastGui.Single(i => i.Kind == "Label" && i.Text.Contains("01:00"));
+                Assert.Equal(Color.yellow, box.Color);
+                h.fissionTime = 59;
+                Host.Program.Run(1f / 60);
+                box = Engine.LastGui.Single(i => i.Kind == "Label" && i.Text.Contains("00:59"));
+                Assert.Equal(Color.red, box.Color);
+                Assert.Single(Engine.LastLabels);
+
+                World.Press(KeyCode.F5, 1f / 60);
+                Assert.Equal(2, Engine.LastLabels.Count);
+                Assert.Contains(h.ActiveSummary(), Engine.LastLabels);
+                World.Press(KeyCode.F5, 1f / 60);
+                Assert.Single(Engine.LastLabels);
+            }
+            finally { h.fissionTime = left; World.Hold(); }
         }
     }
 }
