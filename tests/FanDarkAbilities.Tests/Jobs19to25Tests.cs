@@ -40,7 +40,8 @@ namespace FanDarkAbilities.Tests
             Engine.FlushDestroyed();
         }
 
-        static int Discard(Item item)
+        // Puts the item in a free item slot, as a chest does, and gives back its slot.
+        static int Equip(Item item)
         {
             Assert.True(Inventory.item.TryEquip(item));
             return Inventory.item.items.IndexOf(item);
@@ -74,7 +75,7 @@ namespace FanDarkAbilities.Tests
                 var h = World.Hold(Gift.Void);
                 double attack = Attack;
                 gold = Currency.gold.balance;
-                Assert.True(Inventory.item.Discard(Discard(Item.Create("Ring"))));
+                Assert.True(Inventory.item.Discard(Equip(Item.Create("Ring"))));
                 Host.Program.Run(.1f);
                 Assert.Equal(gold, Currency.gold.balance);
                 Assert.False(ring.available);
@@ -113,7 +114,7 @@ namespace FanDarkAbilities.Tests
                 Assert.Equal(gold + 5, Currency.gold.balance);
                 Assert.Equal(bans, WorldRules.Banned.Count);
 
-                Assert.True(Inventory.item.Discard(Discard(UnityEngine.Object.Instantiate(prefab))));
+                Assert.True(Inventory.item.Discard(Equip(UnityEngine.Object.Instantiate(prefab))));
                 Assert.Contains("Ring", WorldRules.Banned);
                 Assert.DoesNotContain("Ring(Clone)", WorldRules.Banned);
                 Assert.False(ring.available);
@@ -359,7 +360,7 @@ namespace FanDarkAbilities.Tests
             try
             {
                 WorldRules.Banned.Clear();
-                Assert.True(Inventory.item.Discard(Discard(Item.Create("Ring"))));
+                Assert.True(Inventory.item.Discard(Equip(Item.Create("Ring"))));
                 Services.Service.Instance.levelManager.Save();
                 h.destroyed = 0; WorldRules.Banned.Clear();
                 RunState.Load(h);
