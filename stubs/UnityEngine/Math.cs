@@ -53,7 +53,6 @@ namespace UnityEngine
         public static Vector3 down => new Vector3(0, -1, 0);
         public static Vector3 left => new Vector3(-1, 0, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
-        public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 back => new Vector3(0, 0, -1);
 
         public float sqrMagnitude => x * x + y * y + z * z;
@@ -144,10 +143,6 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float MoveTowards(float current, float target, float maxDelta) => Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
         public static float Floor(float f) => MathF.Floor(f);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-        public static int RoundToInt(float f) => (int)MathF.Round(f);
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-6f);
     }
 
     /// <summary>Seedable pseudo-random numbers (xorshift128); `state` saves and restores the sequence.</summary>

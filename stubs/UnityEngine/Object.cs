@@ -27,7 +27,6 @@ namespace UnityEngine
         /// <summary>Destroys the object at the end of the current frame (see Engine.Step).</summary>
         public static void Destroy(Object obj) { if (!Dead(obj) && !obj.pendingDestroy) { obj.pendingDestroy = true; Engine.destroyQueue.Add(obj); } }
         /// <summary>Destroys the object now: OnDestroy runs and it compares equal to null afterwards.</summary>
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) { if (!Dead(target)) target.keepOnLoad = true; }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
@@ -200,8 +199,6 @@ namespace UnityEngine
         public Vector3 lossyScale { get { var s = localScale; for (var p = parentT; p != null; p = p.parentT) s = Vector3.Scale(s, p.localScale); return s; } }
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -220,7 +217,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>Returned by StartCoroutine; a routine may also yield it to wait for it.</summary>

@@ -104,7 +104,6 @@ namespace Characters.Gear.Weapons
     public class GhoulHook : MonoBehaviour
     {
         [SerializeField] BoxCollider2D _pullCollider;
-        public BoxCollider2D pullCollider { get => _pullCollider; set => _pullCollider = value; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Pull(Character owner)
