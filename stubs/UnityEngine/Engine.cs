@@ -25,7 +25,7 @@ namespace UnityEngine
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
         /// <summary>
-        /// Runs one frame: sets Time.deltaTime, then Start (once) and Update, coroutine steps, LateUpdate and OnGUI
+        /// Runs one frame: sets Time.deltaTime, then Update, coroutine steps, LateUpdate and OnGUI
         /// on live, active and enabled behaviours, then the pending Object.Destroy calls.
         /// </summary>
         public static void Step(float deltaTime)
@@ -34,12 +34,7 @@ namespace UnityEngine
             frameKeys.Clear(); frameKeys.UnionWith(pendingKeys); pendingKeys.Clear();
             frameClicks.Clear(); frameClicks.UnionWith(pendingClicks); pendingClicks.Clear();
             var behaviours = objects.ToArray().SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>().ToArray();
-            foreach (var b in behaviours)
-            {
-                if (!Live(b)) continue;
-                if (!b.started) { b.started = true; Send(b, "Start"); }
-                if (Live(b)) Send(b, "Update");
-            }
+            foreach (var b in behaviours) if (Live(b)) Send(b, "Update");
             foreach (var c in coroutines.ToArray())
             {
                 if (c.finished) continue;

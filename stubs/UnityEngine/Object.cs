@@ -264,7 +264,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        internal bool started;
 
         /// <summary>Runs the routine up to its first yield before returning; later steps run once per frame.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
