@@ -238,13 +238,15 @@ namespace Characters.Gear.Upgrades
             return true;
         }
 
+        // Removes a removable held upgrade, then moves the rest to the front slots.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryRemoveUpgradeObjet(UpgradeResource.Reference reference)
         {
             var inventory = Inventory;
             int index = reference == null || inventory == null ? -1 : inventory.IndexOf(reference);
-            if (index < 0 || !inventory.upgrades[index].removable) return false;
-            return inventory.Remove(index);
+            if (index < 0 || !inventory.upgrades[index].removable || !inventory.Remove(index)) return false;
+            inventory.Trim();
+            return true;
         }
     }
 }
