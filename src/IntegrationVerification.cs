@@ -74,9 +74,11 @@ namespace FanDarkAbilities
             var levels = inventory.upgrades.Select(u => u == null ? 0 : u.level).ToArray();
             var health = h.owner.health.currentHealth;
             var fission = h.fissionTime;
+            var rate = Plugin.Rate.Value;
             try
             {
                 Clear(h);
+                Plugin.Rate.Value = 5f;
                 Equip(h, Gift.Fission, 0);
                 Equip(h, Gift.Regeneration, 1);
                 // The new upgrades take part in the frames from the next one on.
@@ -96,7 +98,7 @@ namespace FanDarkAbilities
             {
                 Clear(h);
                 for (int i = 0; i < ordered.Length; i++) if (ordered[i] != null) { inventory.EquipAt(ordered[i], i); inventory.upgrades[i].SetLevel(levels[i]); }
-                h.Refresh(); h.owner.stat.Update(); h.owner.health.SetCurrentHealth(health); h.fissionTime = fission;
+                h.Refresh(); h.owner.stat.Update(); h.owner.health.SetCurrentHealth(health); h.fissionTime = fission; Plugin.Rate.Value = rate;
                 running = false;
                 Debug.Log("INTEGRATION RUN COMPLETE (upgrades, health and fission restored)");
             }
