@@ -13,9 +13,10 @@ namespace FanDarkAbilities
     internal static partial class PixelIcon
     {
         /// <summary>
-        /// Each entry is a base64 string, and its position in the array is its icon number. The art
-        /// is missing, so each of the 57 gift indices holds 4096 zero bytes: a blank, transparent
-        /// grid.
+        /// Each entry is a base64 string, and its position in the array is its icon number. Draw
+        /// bounds its index check by Data.Length, so adding an entry widens the accepted range by
+        /// one. The art is missing, so each of the 57 gift indices holds 4096 zero bytes: a blank,
+        /// transparent grid.
         /// </summary>
         private static readonly string[] Data = Enumerable.Repeat(Convert.ToBase64String(new byte[32 * 32 * 4]), 57).ToArray();
 
