@@ -38,8 +38,11 @@ namespace FanDarkAbilities.Tests
         [Fact]
         public void F8OpensShopFocusedOnRegeneration()
         {
-            World.Press(KeyCode.F8);
             var panel = Scenes.Scene<Scenes.GameBase>.instance.uiManager.upgradeShop;
+            panel.Close();
+            Host.Program.Run(1f / 60);
+            var log = World.Press(KeyCode.F8);
+            Assert.Contains("[" + Plugin.Id + "]", log.Split('\n').Single(l => l.StartsWith("[Shop] ")));
             Assert.True(panel.gameObject.activeSelf);
             var selected = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject;
             Assert.Equal(Plugin.Id, panel.GetComponentsInChildren<UI.Upgrades.UpgradeElement>().Single(e => e.selectable.gameObject == selected).reference.name);
@@ -69,11 +72,17 @@ namespace FanDarkAbilities.Tests
         public void F10RunsIntegrationCheck()
         {
             World.Hold(Gift.Vampire);
-            var log = World.Press(KeyCode.F10, 5);
-            Assert.Contains("INTEGRATION PASS: Fission countdown", log);
-            Assert.Contains("INTEGRATION PASS: Regeneration L2", log);
-            Assert.Contains("INTEGRATION RUN COMPLETE", log);
-            Assert.Equal(new[] { "FanVampire" }, World.Player.playerComponents.inventory.upgrade.upgrades.Where(u => u != null).Select(u => u.reference.name));
+            Plugin.Rate.Value = 2;
+            try
+            {
+                var log = World.Press(KeyCode.F10, 5);
+                Assert.Contains("INTEGRATION PASS: Fission countdown", log);
+                Assert.Contains("INTEGRATION PASS: Regeneration L2", log);
+                Assert.Contains("INTEGRATION RUN COMPLETE", log);
+                Assert.Equal(2f, Plugin.Rate.Value);
+                Assert.Equal(new[] { "FanVampire" }, World.Player.playerComponents.inventory.upgrade.upgrades.Where(u => u != null).Select(u => u.reference.name));
+            }
+            finally { Plugin.Rate.Value = 5; }
         }
 
         [Fact]
@@ -81,8 +90,9 @@ namespace FanDarkAbilities.Tests
         {
             var levels = Services.Service.Instance.levelManager;
             var stage = levels.currentChapter.stageIndex;
-            World.Press(KeyCode.F11);
+            var log = World.Press(KeyCode.F11);
             Assert.Equal(stage + 1, levels.currentChapter.stageIndex);
+            Assert.Contains("[Map] " + Level.Map.Instance.name + "\n", log);
             foreach (var gate in Level.Map.Instance.GetComponentsInChildren<Level.Gate>()) gate.activated = false;
             Assert.Contains("No active gate", World.Press(KeyCode.F11));
         }

@@ -24,6 +24,9 @@ namespace FanDarkAbilities.Tests
             return enemy;
         }
 
+        static Characters.Gear.Upgrades.UpgradeResource.Reference Upgrade(string name) =>
+            Characters.Gear.Upgrades.UpgradeResource.instance.upgradeReferences.Single(r => r.name == name);
+
         static ItemReference Reference(string name, GearReference.Tag tag = GearReference.Tag.None)
         {
             var reference = new ItemReference { name = name, rarity = Rarity.Rare, gearTag = tag };
@@ -35,7 +38,7 @@ namespace FanDarkAbilities.Tests
         static void Clean(params object[] made)
         {
             foreach (var o in made)
-                if (o is GearReference r) { GearResource.instance.items.Remove(r as ItemReference); GearResource.instance.weapons.Remove(r as WeaponReference); WorldRules.Banned.Remove(r.name); }
+                if (o is GearReference r) { GearResource.instance.items.Remove(r as ItemReference); WorldRules.Banned.Remove(r.name); }
                 else if (o is Component c && c != null) UnityEngine.Object.Destroy(c.gameObject);
             Engine.FlushDestroyed();
         }
@@ -239,16 +242,15 @@ namespace FanDarkAbilities.Tests
             finally { Inventory.item.Discard(Inventory.item.items.IndexOf(item)); Restore(balances); Clean(inscription, enemy); Player.stat.Update(); }
         }
 
-        // Job 23: TimeExchange slows enemies until it is lost; BlackHeart makes one dark enemy a room; WyvernHead and
-        // WyvernTail fuse into Wyvern and its reserve.
+        // Job 23: TimeExchange slows enemies until it is lost; BlackHeart makes one dark enemy a room through the level's
+        // selector; WyvernHead and WyvernTail, bought after two shop removals, fuse into Wyvern and one reserve.
         [Fact]
         public void Job23_WorldRules()
         {
-            var selector = Level.DarkEnemySelector.instance;
-            new Level.DarkEnemySelector(new Characters.Abilities.Darks.DarkAbilityConstructor());
             var first = Enemy("Ghoul", true);
             var second = Enemy("Imp", true);
             var levels = Services.Service.Instance.levelManager;
+            var balances = Balances();
             try
             {
                 World.Hold(Gift.TimeExchange, Gift.BlackHeart);
@@ -263,13 +265,20 @@ namespace FanDarkAbilities.Tests
                 Host.Program.Run(.6f);
                 Assert.Single(new[] { first, second }, e => e.GetComponent<Characters.Abilities.Darks.DarkEnemy>().enabled);
 
-                World.HoldAt((Gift.WyvernHead, 1), (Gift.WyvernTail, 1));
+                World.Hold();
+                Currency.heartQuartz.balance = 100;
+                var shop = Singletons.Singleton<Characters.Gear.Upgrades.UpgradeShop>.Instance;
+                Assert.True(shop.TryUpgrade(Upgrade("Fury")) && shop.TryUpgrade(Upgrade("Vitality")) && shop.TryUpgrade(Upgrade("FanWyvernHead")));
+                Assert.True(shop.TryRemoveUpgradeObjet(Upgrade("Fury")) && shop.TryRemoveUpgradeObjet(Upgrade("Vitality")));
+                Assert.True(shop.TryUpgrade(Upgrade("FanWyvernTail")));
                 Host.Program.Run(.6f);
                 Assert.Equal(1f, first.chronometer.master.timeScale);
                 var names = Inventory.upgrade.upgrades.Where(u => u != null).Select(u => u.reference.name).OrderBy(n => n).ToArray();
                 Assert.Equal(new[] { Catalog.All[(int)Gift.Wyvern].id, "FanWyvernReserve" }, names);
+                Assert.True(shop.TryRemoveUpgradeObjet(Upgrade("FanWyvern")));
+                Assert.All(Inventory.upgrade.upgrades, Assert.Null);
             }
-            finally { Level.DarkEnemySelector.instance = selector; Clean(first, second); World.Hold(); }
+            finally { Restore(balances); Clean(first, second); World.Hold(); }
         }
 
         // Doppelganger puts a copy of the held weapon in the other slot, keeping the weapon there aside, and puts that
@@ -280,8 +289,6 @@ namespace FanDarkAbilities.Tests
             var weapons = Inventory.weapon;
             var held = weapons.current;
             var other = weapons.next;
-            var reference = new WeaponReference { name = held.name, rarity = held.rarity };
-            GearResource.instance.weapons.Add(reference);
             try
             {
                 World.Hold(Gift.Doppelganger);
@@ -297,7 +304,7 @@ namespace FanDarkAbilities.Tests
                 Assert.Same(other, weapons.next);
                 Assert.Equal(2, Player.GetComponentsInChildren<Weapon>(true).Length);
             }
-            finally { Clean(reference); World.Hold(); }
+            finally { World.Hold(); }
         }
 
         // Genetic copies each weapon's first skill into its second slot, and losing it puts the weapon's own second skill
