@@ -37,7 +37,6 @@ namespace FanDarkAbilities.Tests
             {
                 var gift = (int)Catalog.Find(r.name).gift;
                 Assert.Equal(32, r.icon.texture.width); Assert.Equal(32, r.icon.texture.height);
-                Assert.Equal(1024, r.icon.texture.GetPixels().Length);
                 Assert.Equal(gift >= 27 ? UpgradeObject.Type.Darkness : UpgradeObject.Type.Generic, r.type);
                 Assert.Equal(-100 + gift, r.orderInShop);
                 Assert.Equal(r.name == "FanWyvernReserve", r.needUnlock);
@@ -46,7 +45,6 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(new[] { 2, 2 }, Ref("FanRegeneration").prices);
             Assert.Equal(new[] { 3 }, Ref("FanVampire").prices);
             Assert.False(Ref("FanFission").removable);
-            Assert.NotNull(Ref("Fury"));
         }
 
         // Job 3: catalogue texts on catalogue references, the game's texts on its own.

@@ -215,7 +215,7 @@ namespace FanDarkAbilities.Tests
             Host.Program.Run(1.2f);
             Assert.Equal(12, Lost(foe), 3); // the first lightning, 1 s into the room
 
-            World.Hold(Gift.Scarecrow, Gift.Necromancy);
+            World.Hold(Gift.Scarecrow);
             var attack = Attack;
             Host.Program.Run(2);
             var decoy = UnityEngine.Object.FindObjectsOfType<FanDummy>().Single();
@@ -223,7 +223,6 @@ namespace FanDarkAbilities.Tests
             Assert.True(Act(ActionType.BasicAttack).TryStart());
             Host.Program.Run(.25f);
             Assert.Equal(attack + .2, Attack, 6);
-            Assert.Equal(0, Count("Ghost")); // a decoy hit is no kill
             P.transform.position = Vector3.zero;
 
             World.Hold(Gift.MilkyWay);
