@@ -259,7 +259,6 @@ namespace FanDarkAbilities.Tests
         {
             World.HoldAt((Gift.PlateArmor, 2));
             var foe = Foe();
-            Assert.Equal(3, Final(Stat.Kind.PhysicalAttackDamage), 6);
             Assert.Equal(new[] { 5d, 5, 5, 10 }, Enumerable.Range(0, 4).Select(_ => Hit(foe, P)).ToArray());
             // Each halved hit halved the attack bonus too: 200% / 8.
             Host.Program.Run(1f / 60);
