@@ -158,7 +158,7 @@ namespace FanDarkAbilities.Tests
         [Fact]
         public void OutgoingDamageFollowsDashesChargesSwapsAndStuns()
         {
-            var host = World.HoldAt((Gift.Raid, 3), (Gift.Tortoise, 1), (Gift.Guillotine, 1), (Gift.Coma, 1), (Gift.Fission, 1));
+            var host = World.HoldAt((Gift.Raid, 3), (Gift.Tortoise, 1), (Gift.Guillotine, 1), (Gift.Coma, 1), (Gift.Fission, 1), (Gift.Necrosis, 1));
             var foe = Foe(100000);
             float fission = host.fissionTime;
             // Fission triples every hit; Raid adds 75% to dash hits.
@@ -184,6 +184,10 @@ namespace FanDarkAbilities.Tests
             for (int i = 0; i < 20 && !foe.status.stuned; i++) P.GiveStatus(foe, new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Stun));
             Host.Program.Run(2);
             Assert.Equal(30 * 1.28, Hit(P, foe), 2);
+            // Necrosis: a poison tick (3, tripled by Fission) times the foe's three poison stacks.
+            var poisoned = Foe(100000, 3);
+            for (int i = 0; i < 3; i++) P.GiveStatus(poisoned, new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Poison));
+            Assert.Equal(3 * 3 * 3, Lost(poisoned, () => Host.Program.Run(1.5f)), 6);
             host.fissionTime = fission;
         }
 
