@@ -153,6 +153,12 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(melee * 2 * 2.2, Swing(foe), 6);
             weapon.rarity = rarity;
             Assert.True(foe.status.freezed);
+            // TrueChaos: each hit times 1 + its damage roll, drawn anew every 5 s.
+            var host = World.Hold(Gift.TrueChaos);
+            var other = Foe(100000);
+            double rest = Hit(P, other) / (1 + host.Scale(Gift.TrueChaos, host.chaosDamage));
+            Host.Program.Run(5);
+            Assert.Equal(rest * (1 + host.Scale(Gift.TrueChaos, host.chaosDamage)), Hit(P, other), 6);
         }
 
         [Fact]
