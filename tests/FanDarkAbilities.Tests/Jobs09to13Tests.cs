@@ -109,6 +109,13 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(37.5, P.health.maximumHealth, 6);
             World.Hold();
             Assert.Equal(100, P.health.maximumHealth, 6);
+            // Chaos adds its attack roll, drawn anew every 5 s.
+            var host = World.Hold(Gift.Chaos);
+            host.Refresh(); P.stat.Update();
+            double rest = Final(Stat.Kind.PhysicalAttackDamage) - host.chaosAttack;
+            Host.Program.Run(5);
+            host.Refresh(); P.stat.Update();
+            Assert.Equal(rest + host.chaosAttack, Final(Stat.Kind.PhysicalAttackDamage), 6);
             // MilkyWay: 0.1% attack per point of essence damage dealt.
             World.HoldAt((Gift.MilkyWay, 3));
             var foe = Foe(100000);
