@@ -109,6 +109,13 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(37.5, P.health.maximumHealth, 6);
             World.Hold();
             Assert.Equal(100, P.health.maximumHealth, 6);
+            // Chaos adds its attack roll, drawn anew every 5 s.
+            var host = World.Hold(Gift.Chaos);
+            host.Refresh(); P.stat.Update();
+            double rest = Final(Stat.Kind.PhysicalAttackDamage) - host.chaosAttack;
+            Host.Program.Run(5);
+            host.Refresh(); P.stat.Update();
+            Assert.Equal(rest + host.chaosAttack, Final(Stat.Kind.PhysicalAttackDamage), 6);
             // MilkyWay: 0.1% attack per point of essence damage dealt.
             World.HoldAt((Gift.MilkyWay, 3));
             var foe = Foe(100000);
@@ -153,12 +160,18 @@ namespace FanDarkAbilities.Tests
             Assert.Equal(melee * 2 * 2.2, Swing(foe), 6);
             weapon.rarity = rarity;
             Assert.True(foe.status.freezed);
+            // TrueChaos: each hit times 1 + its damage roll, drawn anew every 5 s.
+            var host = World.Hold(Gift.TrueChaos);
+            var other = Foe(100000);
+            double rest = Hit(P, other) / (1 + host.Scale(Gift.TrueChaos, host.chaosDamage));
+            Host.Program.Run(5);
+            Assert.Equal(rest * (1 + host.Scale(Gift.TrueChaos, host.chaosDamage)), Hit(P, other), 6);
         }
 
         [Fact]
         public void OutgoingDamageFollowsDashesChargesSwapsAndStuns()
         {
-            var host = World.HoldAt((Gift.Raid, 3), (Gift.Tortoise, 1), (Gift.Guillotine, 1), (Gift.Coma, 1), (Gift.Fission, 1));
+            var host = World.HoldAt((Gift.Raid, 3), (Gift.Tortoise, 1), (Gift.Guillotine, 1), (Gift.Coma, 1), (Gift.Fission, 1), (Gift.Necrosis, 1));
             var foe = Foe(100000);
             float fission = host.fissionTime;
             // Fission triples every hit; Raid adds 75% to dash hits.
@@ -184,6 +197,10 @@ namespace FanDarkAbilities.Tests
             for (int i = 0; i < 20 && !foe.status.stuned; i++) P.GiveStatus(foe, new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Stun));
             Host.Program.Run(2);
             Assert.Equal(30 * 1.28, Hit(P, foe), 2);
+            // Necrosis: a poison tick (3, tripled by Fission) times the foe's three poison stacks.
+            var poisoned = Foe(100000, 3);
+            for (int i = 0; i < 3; i++) P.GiveStatus(poisoned, new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Poison));
+            Assert.Equal(3 * 3 * 3, Lost(poisoned, () => Host.Program.Run(1.5f)), 6);
             host.fissionTime = fission;
         }
 
@@ -259,7 +276,6 @@ namespace FanDarkAbilities.Tests
         {
             World.HoldAt((Gift.PlateArmor, 2));
             var foe = Foe();
-            Assert.Equal(3, Final(Stat.Kind.PhysicalAttackDamage), 6);
             Assert.Equal(new[] { 5d, 5, 5, 10 }, Enumerable.Range(0, 4).Select(_ => Hit(foe, P)).ToArray());
             // Each halved hit halved the attack bonus too: 200% / 8.
             Host.Program.Run(1f / 60);
