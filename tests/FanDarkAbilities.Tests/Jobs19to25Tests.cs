@@ -368,10 +368,12 @@ namespace FanDarkAbilities.Tests
             {
                 WorldRules.Banned.Clear();
                 Assert.True(Inventory.item.Discard(Equip(Item.Create("Ring"))));
+                (h.revivals, h.awakenings, h.sacrifices, h.darkKills, h.fissionTime) = (1, 2, 3, 5, 123.5f);
                 Services.Service.Instance.levelManager.Save();
-                h.destroyed = 0; WorldRules.Banned.Clear();
+                (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime) = (0, 0, 0, 0, 0, 600);
+                WorldRules.Banned.Clear();
                 RunState.Load(h);
-                Assert.Equal(1, h.destroyed);
+                Assert.Equal((1, 2, 3, 1, 5, 123.5f), (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime));
                 Assert.Equal(new[] { "Ring" }, WorldRules.Banned.ToArray());
 
                 save.ResetAll();
@@ -383,7 +385,8 @@ namespace FanDarkAbilities.Tests
             finally
             {
                 (save.randomSeed, save.chapter, save.stage, save.path, save.upgradeNames, save.upgradeLevels) = kept;
-                save.SaveAll(); RunState.Reset(); WorldRules.Banned.UnionWith(bans); h.destroyed = 0; Restore(balances); World.Hold();
+                save.SaveAll(); RunState.Reset(); WorldRules.Banned.UnionWith(bans); Restore(balances); World.Hold();
+                (h.revivals, h.awakenings, h.sacrifices, h.destroyed, h.darkKills, h.fissionTime) = (0, 0, 0, 0, 0, 600);
             }
         }
 
