@@ -22,8 +22,6 @@ namespace UnityEngine
         public static Color clear => new Color(0, 0, 0, 0);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
         public override bool Equals(object o) => o is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -34,13 +32,9 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-        public static implicit operator Color32(Color c) =>
-            new Color32(To(c.r), To(c.g), To(c.b), To(c.a));
-        static byte To(float f) => (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f);
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
     /// <summary>Holds pixels; nothing is uploaded or drawn.</summary>
     public class Texture2D : Object
@@ -110,7 +104,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         static readonly Dictionary<string, int> layers = new Dictionary<string, int> { ["Default"] = 0, ["TransparentFX"] = 1, ["Ignore Raycast"] = 2, ["Water"] = 4, ["UI"] = 5 };
-        public int value;
         /// <summary>The layer's index, or -1 when no layer has that name.</summary>
         public static int NameToLayer(string layerName) => layerName != null && layers.TryGetValue(layerName, out var i) ? i : -1;
     }
