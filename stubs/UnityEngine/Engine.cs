@@ -50,9 +50,6 @@ namespace UnityEngine
             frameKeys.Clear(); frameClicks.Clear();
         }
 
-        /// <summary>Runs frames of dt seconds each until about `seconds` of game time have passed.</summary>
-        public static void Run(float seconds, float dt = 1f / 60f) { for (float t = 0; t < seconds - dt / 2; t += dt) Step(dt); }
-
         /// <summary>The key reads as down (Input.GetKeyDown) during the next frame only.</summary>
         public static void PressKey(KeyCode key) => pendingKeys.Add(key);
         /// <summary>GUI.Button calls with this text return true during the next frame only.</summary>

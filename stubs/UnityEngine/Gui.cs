@@ -15,12 +15,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Backspace, Tab, Return, Escape, Space, Delete,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt,
+        PageUp, PageDown, F5, F6, F7, F8, F9, F10, F11, F12,
     }
 
     public static class Input
@@ -32,7 +27,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
     }
 
     public static class Screen
@@ -48,19 +42,16 @@ namespace UnityEngine
         public float width { get; set; }
         public float height { get; set; }
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
     }
 
     public class Font : Object
     {
-        public int fontSize { get; private set; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname, fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
     public class GUIContent
     {
         public string text { get; set; }
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
     }
 
@@ -98,17 +89,14 @@ namespace UnityEngine
     {
         public GUIStyle label { get; } = new GUIStyle { fontSize = 13, normal = { textColor = Color.white } };
         public GUIStyle button { get; } = new GUIStyle { fontSize = 13, normal = { textColor = Color.white } };
-        public GUIStyle box { get; } = new GUIStyle { fontSize = 13, normal = { textColor = Color.white } };
     }
 
     /// <summary>Draws nothing: each call is recorded for the frame (Engine.LastGui, Engine.LastLabels).</summary>
     public static class GUI
     {
         public static GUISkin skin { get; } = new GUISkin();
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Engine.drawing.Add(new Engine.GuiItem("Label", position, text, style.normal.textColor));
         public static void Box(Rect position, string text) => Engine.drawing.Add(new Engine.GuiItem("Box", position, text));
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         /// <summary>True during the one frame after the host called Engine.ClickButton(text).</summary>
         public static bool Button(Rect position, string text, GUIStyle style)
         {

@@ -3,7 +3,7 @@ namespace UnityEngine.UI
 {
     public class GridLayoutGroup : MonoBehaviour
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { FixedColumnCount }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
     }
