@@ -13,7 +13,7 @@ namespace UnityEngine
         static int nextId;
         int id;
         string objName;
-        internal bool destroyed, pendingDestroy, keepOnLoad;
+        internal bool destroyed, pendingDestroy;
 
         public virtual string name { get => objName; set => objName = value; }
         public int GetInstanceID() { if (id == 0) id = Interlocked.Increment(ref nextId); return id; }
@@ -26,8 +26,8 @@ namespace UnityEngine
 
         /// <summary>Destroys the object at the end of the current frame (see Engine.Step).</summary>
         public static void Destroy(Object obj) { if (!Dead(obj) && !obj.pendingDestroy) { obj.pendingDestroy = true; Engine.destroyQueue.Add(obj); } }
-        /// <summary>Destroys the object now: OnDestroy runs and it compares equal to null afterwards.</summary>
-        public static void DontDestroyOnLoad(Object target) { if (!Dead(target)) target.keepOnLoad = true; }
+        /// <summary>Does nothing: the stand-in never unloads a scene.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -55,7 +55,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { layer = src.layer, activeSelf = src.activeSelf, keepOnLoad = src.keepOnLoad };
+            var go = new GameObject(src.name) { layer = src.layer, activeSelf = src.activeSelf };
             map[src] = go;
             var st = src.transform; var t = go.transform;
             t.localPosition = st.localPosition; t.localScale = st.localScale; t.localRotation = st.localRotation;
@@ -95,7 +95,6 @@ namespace UnityEngine
             }
             return list.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public sealed class GameObject : Object
@@ -104,7 +103,6 @@ namespace UnityEngine
         readonly Transform tr;
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -136,9 +134,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
-        public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c; return null; }
-        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => tr.GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => tr.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -160,8 +155,6 @@ namespace UnityEngine
         public override string name { get => owner?.name; set { if (owner != null) owner.name = value; } }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -188,7 +181,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
         /// <summary>World position: the parent's world position plus the local position (rotation and scale are not applied).</summary>
         public Vector3 position
         {
@@ -198,7 +190,6 @@ namespace UnityEngine
         /// <summary>Product of the local scales up to the root.</summary>
         public Vector3 lossyScale { get { var s = localScale; for (var p = parentT; p != null; p = p.parentT) s = Vector3.Scale(s, p.localScale); return s; } }
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -211,7 +202,6 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
         }
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.parentT) if (ReferenceEquals(t, parent)) return true; return false; }
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
     }
 
     public class Behaviour : Component
@@ -224,12 +214,11 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator routine;
         internal Coroutine waitFor;
         internal int lastFrame;
         public bool finished { get; private set; }
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; stack.Push(routine); lastFrame = Time.frameCount; }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; stack.Push(routine); lastFrame = Time.frameCount; }
 
         /// <summary>Runs the routine up to its next yield. Nested IEnumerators run as sub-routines at once.</summary>
         internal void Step()
@@ -275,8 +264,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines.ToArray()) if (c.routine == routine) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.Stop(); coroutines.Clear(); }
     }
 }
