@@ -15,7 +15,7 @@ namespace Characters.Actions
     // Starting an action spends a cooldown stack, raises the owner's onStartAction and runs the operations on and below it.
     public class Action : MonoBehaviour
     {
-        public enum Type { Dash, Jump, BasicAttack, JumpAttack, Skill, Swap, Basic, Attack, SubAttack }
+        public enum Type { Dash, BasicAttack, JumpAttack, Skill, Swap, Basic, Attack, SubAttack }
 
         public Type type;
         public Cooldowns.Cooldown cooldown;

@@ -8,9 +8,6 @@ using UnityEngine;
 
 namespace Characters
 {
-    // Run before a hit lands; returning true cancels it.
-    public delegate bool GiveDamageDelegate(ITarget target, ref Damage damage);
-    public delegate void GaveDamageDelegate(ITarget target, Damage damage, double dealt);
     public delegate void KilledDelegate(ITarget target, ref Damage damage);
 
     public interface ITarget
@@ -49,7 +46,7 @@ namespace Characters
     public class Character : MonoBehaviour, ITarget
     {
         public enum Type { Player, PlayerMinion, Enemy, Boss, Dummy, Trap }
-        public enum LookingDirection { Right, Left }
+        public enum LookingDirection { Right }
 
         public Type type = Type.Enemy;
         public LookingDirection lookingDirection;
@@ -70,8 +67,6 @@ namespace Characters
         readonly List<Actions.Action> _ownActions = new List<Actions.Action>();
 
         public event System.Action<Actions.Action> onStartAction, onStartCharging, onStopCharging, onCancelCharging;
-        public event GiveDamageDelegate onGiveDamage;
-        public event GaveDamageDelegate onGaveDamage;
         public event KilledDelegate onKilled;
 
         Character ITarget.character => this;
@@ -178,17 +173,13 @@ namespace Characters
             return true;
         }
 
-        // The hit of this character on the target: give-damage chain, the target's health takes it, then gave-damage and killed.
+        // The hit of this character on the target: the target's health takes it, then killed is raised if it died.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryAttackCharacter(ITarget target, ref Damage damage)
         {
             var victim = target?.character;
             if (victim == null || victim.health == null || victim.health.dead || damage.@null) return false;
-            if (onGiveDamage != null)
-                foreach (GiveDamageDelegate d in onGiveDamage.GetInvocationList()) if (d(target, ref damage)) return false;
-            if (damage.@null) return false;
             if (!victim.health.TakeDamage(ref damage, out double dealt)) return false;
-            onGaveDamage?.Invoke(target, damage, dealt);
             if (victim.health.dead) onKilled?.Invoke(target, ref damage);
             return true;
         }

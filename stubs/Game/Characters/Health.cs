@@ -13,7 +13,6 @@ namespace Characters
     public class Health
     {
         readonly Character _owner;
-        public Character owner => _owner;
         public double currentHealth { get; private set; }
         public double maximumHealth { get; private set; }
         public double percent => maximumHealth > 0 ? currentHealth / maximumHealth : 0;
@@ -22,7 +21,6 @@ namespace Characters
         public readonly Shield shield = new Shield();
         public event TakeDamageDelegate onTakeDamage;
         public event TookDamageDelegate onTookDamage;
-        public event System.Action onDied;
 
         public Health(Character owner, double maximumHealth)
         {
@@ -54,7 +52,6 @@ namespace Characters
         void Die()
         {
             dead = true;
-            onDied?.Invoke();
         }
 
         // Takes health only (not shield); dies at zero.

@@ -27,7 +27,6 @@ namespace Data
             return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>();
         }
 
-        public static bool Has(string key) => Values.ContainsKey(key);
         public static string Get(string key, string fallback) => Values.TryGetValue(key, out var v) ? v : fallback;
         public static int GetInt(string key, int fallback) =>
             Values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : fallback;

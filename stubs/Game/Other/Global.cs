@@ -67,9 +67,7 @@ public static class GameData
     public static class Currency
     {
         public static global::Data.GameData.Currency gold => global::Data.GameData.Currency.gold;
-        public static global::Data.GameData.Currency darkQuartz => global::Data.GameData.Currency.darkQuartz;
         public static global::Data.GameData.Currency heartQuartz => global::Data.GameData.Currency.heartQuartz;
-        public static global::Data.GameData.Currency bone => global::Data.GameData.Currency.bone;
         public static void SaveAll() { global::Data.GameData.Currency.SaveAll(); }
     }
 }

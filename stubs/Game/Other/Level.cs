@@ -11,7 +11,7 @@ namespace Level
 {
     public class LevelManager
     {
-        public enum ChapterType { Chapter1, Chapter2, Chapter3, Chapter4, Chapter5 }
+        public enum ChapterType { }
         public class Stage { public int pathIndex; }
         public class Chapter
         {
@@ -22,8 +22,6 @@ namespace Level
 
         public Characters.Character player;
         public Chapter currentChapter = new Chapter();
-        // Raised with the new map each time LoadMap makes one (the host fills rooms here).
-        public event Action<Map> onMapChanged;
 
         // Replaces the current map with a new one holding one activated gate (path 0), and puts the player at its origin.
         public Map LoadMap()
@@ -33,7 +31,6 @@ namespace Level
             var map = new GameObject("Map " + currentChapter.type + "-" + currentChapter.stageIndex).AddComponent<Map>();
             map.AddGate(0, true);
             if (player != null) player.transform.position = map.transform.position;
-            onMapChanged?.Invoke(map);
             return map;
         }
 
@@ -145,7 +142,6 @@ namespace Level
 
         public Chest() { type = Type.Chest; }
 
-        public Rarity rarity => _rarity;
         public Animator animator => _animator;
         public ItemReference item => _item;
 
@@ -225,9 +221,6 @@ namespace Level
             _constructors = constructors;
             instance = this;
         }
-
-        // Tries the constructors in order on the enemy; true when one made it a dark enemy.
-        public bool Provide(Characters.Character enemy) => _constructors.Any(c => c != null && c.Provide(enemy));
     }
 }
 

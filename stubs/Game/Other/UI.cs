@@ -12,7 +12,6 @@ namespace UI
     public class Dialogue : MonoBehaviour
     {
         public Selectable focused { get; private set; }
-        public bool opened => gameObject.activeSelf;
 
         public virtual void Open() { gameObject.SetActive(true); }
         public virtual void Close() { gameObject.SetActive(false); }
