@@ -29,7 +29,6 @@ namespace Characters.Gear.Weapons
         public BoxCollider2D hitbox;
         public List<SkillInfo> skills = new List<SkillInfo>();
         public List<SkillInfo> currentSkills = new List<SkillInfo>();
-        public Character owner { get; private set; }
 
         void Awake() { RefreshSkills(); }
 
@@ -79,7 +78,6 @@ namespace Characters.Gear.Weapons
 
         public void SetOwner(Character owner)
         {
-            this.owner = owner;
             foreach (var a in GetComponentsInChildren<Actions.Action>(true)) a.Initialize(owner);
         }
 

@@ -247,12 +247,10 @@ namespace Level.Npc.FieldNpcs
     // A captive in a cage: when the cage (a DestructibleObject) is destroyed, OnCageDestroyed frees it.
     public class FieldNpc : MonoBehaviour
     {
-        public Level.DestructibleObject cage;
         public bool freed;
 
         public void Lock(Level.DestructibleObject cage)
         {
-            this.cage = cage;
             cage.onDestroyed += OnCageDestroyed;
         }
 

@@ -48,10 +48,9 @@ namespace UI.Upgrades
     // The grid of shop entries: one UpgradeElement child per listed reference.
     public class UpgradableContainer : MonoBehaviour
     {
-        [SerializeField] Panel _panel;
+        [SerializeField] internal Panel _panel;
         readonly List<UpgradeElement> elements = new List<UpgradeElement>();
 
-        public Panel panel { get => _panel; set => _panel = value; }
         public IReadOnlyList<UpgradeElement> currentElements => elements;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -121,7 +120,7 @@ namespace Scenes
             grid.transform.SetParent(shop.transform, false);
             grid.AddComponent<GridLayoutGroup>();
             panel.container = grid.AddComponent<UI.Upgrades.UpgradableContainer>();
-            panel.container.panel = panel;
+            panel.container._panel = panel;
             uiManager.upgradeShop = panel;
             shop.SetActive(false);
         }
