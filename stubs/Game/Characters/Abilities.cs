@@ -10,7 +10,6 @@ namespace Characters.Abilities
     {
         IAbility ability { get; }
         void Attach();
-        void Detach();
     }
 
     // Holds a stat bundle on its owner while held.
@@ -27,30 +26,19 @@ namespace Characters.Abilities
             public Instance(StatBonusAbility ability, Character owner) { _ability = ability; _owner = owner; }
             public IAbility ability => _ability;
             public void Attach() { _owner.stat.AttachValues(_ability.stat); }
-            public void Detach() { _owner.stat.DetachValues(_ability.stat); }
         }
     }
 }
 
 namespace Characters.Abilities.Customs
 {
-    // On each of its owner's kills, a _possibility % chance of meat that heals the owner.
-    public class GhoulPassive : IAbility, IAbilityInstance
+    // Ghoul's passive; here only the target of the plug-in's (switched-off) meat patch: nothing holds one.
+    public class GhoulPassive
     {
         [SerializeField] int _possibility = 30;
-        public double healAmount = 5;
-        Character _owner;
-
-        public IAbility ability => this;
-        public IAbilityInstance CreateInstance(Character owner) { _owner = owner; return this; }
-        public void Attach() { _owner.onKilled += OnOwnerKilled; }
-        public void Detach() { _owner.onKilled -= OnOwnerKilled; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnOwnerKilled(ITarget target, ref Damage damage)
-        {
-            if (UnityEngine.Random.value * 100 < _possibility) _owner.health.Heal(healAmount);
-        }
+        public void OnOwnerKilled(ITarget target, ref Damage damage) { }
     }
 }
 

@@ -8,8 +8,6 @@ using UnityEngine;
 
 namespace Characters
 {
-    public delegate void KilledDelegate(ITarget target, ref Damage damage);
-
     public interface ITarget
     {
         Character character { get; }
@@ -67,7 +65,6 @@ namespace Characters
         readonly List<Actions.Action> _ownActions = new List<Actions.Action>();
 
         public event System.Action<Actions.Action> onStartAction, onStartCharging, onStopCharging, onCancelCharging;
-        public event KilledDelegate onKilled;
 
         Character ITarget.character => this;
         Level.DestructibleObject ITarget.damageable => null;
@@ -173,15 +170,13 @@ namespace Characters
             return true;
         }
 
-        // The hit of this character on the target: the target's health takes it, then killed is raised if it died.
+        // The hit of this character on the target: the target's health takes it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryAttackCharacter(ITarget target, ref Damage damage)
         {
             var victim = target?.character;
             if (victim == null || victim.health == null || victim.health.dead || damage.@null) return false;
-            if (!victim.health.TakeDamage(ref damage, out double dealt)) return false;
-            if (victim.health.dead) onKilled?.Invoke(target, ref damage);
-            return true;
+            return victim.health.TakeDamage(ref damage, out _);
         }
 
         public bool GiveStatus(Character target, CharacterStatus.ApplyInfo info)
@@ -233,15 +228,8 @@ namespace Characters
             return instance;
         }
 
+        // Only the target of the plug-in's (switched-off) patch: nothing here removes abilities, so it removes none.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool Remove(IAbility ability)
-        {
-            int i = _instances.FindIndex(x => x.ability == ability);
-            if (i < 0) return false;
-            var instance = _instances[i];
-            _instances.RemoveAt(i);
-            instance.Detach();
-            return true;
-        }
+        public bool Remove(IAbility ability) => false;
     }
 }
