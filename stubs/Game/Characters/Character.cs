@@ -185,26 +185,15 @@ namespace Characters
         }
     }
 
-    // Lives on a summoned character; it expires (is destroyed) once its life time has passed on its own clock.
+    // A summoned character's minion part; here only the target of the plug-in's (switched-off) life time patch: nothing summons one.
     public class Minion : MonoBehaviour
     {
         public sealed class Leader { public Character player; }
         public Leader leader;
-        public float lifeTime = 10;
         [SerializeField] float _elapsedLifeTime;
 
-        void Update()
-        {
-            var c = GetComponent<Character>();
-            _elapsedLifeTime += c != null ? c.chronometer.master.deltaTime : Time.deltaTime;
-            TryToExpire();
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void TryToExpire()
-        {
-            if (_elapsedLifeTime >= lifeTime) Destroy(gameObject);
-        }
+        public void TryToExpire() { }
     }
 
     public class CharacterAbilityManager

@@ -51,9 +51,6 @@ namespace Characters.Operations
             }
             return hits;
         }
-
-        protected static bool Ahead(Character owner, Vector3 point) =>
-            (point.x - owner.transform.position.x) * (owner.lookingDirection == Character.LookingDirection.Right ? 1 : -1) >= 0;
     }
 }
 
@@ -65,71 +62,44 @@ namespace Characters.Operations.Attack
         public override void Run(Character owner) { Attack(owner, (area, p) => true, int.MaxValue); }
     }
 
-    // Only what lies on the side the owner faces.
+    // Sweep, ring and cast attacks: here only targets of the plug-in's explosion patch; nothing makes one, so they hit nothing.
     public class SweepAttack : AttackOperation
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Run(Character owner) { Attack(owner, (area, p) => Ahead(owner, p), int.MaxValue); }
+        public override void Run(Character owner) { }
     }
 
-    // Only what lies at least innerRadius from the range's centre.
     public class RingAttack : AttackOperation
     {
-        public float innerRadius = 1;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Run(Character owner) { Attack(owner, (area, p) => Vector2.Distance(area.center, p) >= innerRadius, int.MaxValue); }
+        public override void Run(Character owner) { }
     }
 
-    // The first target ahead of the owner only.
     public class CastAttack : AttackOperation
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Run(Character owner) { Attack(owner, (area, p) => Ahead(owner, p), 1); }
+        public override void Run(Character owner) { }
     }
 }
 
 namespace Characters.Operations.Summon
 {
-    // Summons a minion character at the owner, on the owner's side, that expires after lifeTime.
+    // Here only the target of the plug-in's (switched-off) summon patch: nothing makes one, and it summons nothing.
     public class SummonMinion : CharacterOperation
     {
-        public string minionName = "Minion";
-        public double health = 30;
-        public float lifeTime = 10;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Run(Character owner)
-        {
-            if (owner == null) return;
-            bool players = owner.type == Character.Type.Player || owner.type == Character.Type.PlayerMinion;
-            var minion = Character.Create(minionName, players ? Character.Type.PlayerMinion : Character.Type.Enemy, health, owner.transform.position);
-            var m = minion.gameObject.AddComponent<Minion>();
-            m.lifeTime = lifeTime;
-            m.leader = new Minion.Leader { player = owner };
-        }
+        public override void Run(Character owner) { }
     }
 }
 
 namespace Characters.Operations.GrabBorad
 {
-    // Puts the hostile characters within range (the owner's collider when it has none) on the grab board.
+    // Here only the target of the plug-in's grab patch, which reads _owner after Run: nothing makes one, and it grabs nothing.
     public class AddToGrabBoard : CharacterOperation
     {
         [SerializeField] Character _owner;
-        [SerializeField] Collider2D _range;
-        public readonly List<Character> board = new List<Character>();
-        public Collider2D range { get => _range; set => _range = value; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void Run(Character owner)
-        {
-            _owner = owner;
-            board.Clear();
-            if (owner == null) return;
-            var area = _range != null ? _range.bounds : owner.collider.bounds;
-            foreach (var (target, bounds) in Targets(owner))
-                if (target.character != null && area.Intersects(bounds)) board.Add(target.character);
-        }
+        public override void Run(Character owner) { _owner = owner; }
     }
 }

@@ -98,20 +98,13 @@ namespace Characters.Gear.Weapons
         }
     }
 
-    // Pulls the hostile characters inside the pull box to just in front of the owner.
+    // Ghoul's hook; here only the target of the plug-in's (switched-off) pull patch: nothing pulls.
     public class GhoulHook : MonoBehaviour
     {
         [SerializeField] BoxCollider2D _pullCollider;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Pull(Character owner)
-        {
-            if (owner == null || _pullCollider == null) return;
-            var box = _pullCollider.bounds;
-            var spot = owner.transform.position + Vector3.right * (owner.lookingDirection == Character.LookingDirection.Right ? 1 : -1);
-            foreach (var c in FindObjectsOfType<Character>())
-                if (owner.IsHostileTo(c) && !c.health.dead && c.collider != null && box.Intersects(c.collider.bounds)) c.transform.position = spot;
-        }
+        public void Pull(Character owner) { }
     }
 }
 
