@@ -8,11 +8,6 @@ using UnityEngine;
 
 namespace Characters
 {
-    // Run before a hit lands; returning true cancels it.
-    public delegate bool GiveDamageDelegate(ITarget target, ref Damage damage);
-    public delegate void GaveDamageDelegate(ITarget target, Damage damage, double dealt);
-    public delegate void KilledDelegate(ITarget target, ref Damage damage);
-
     public interface ITarget
     {
         Character character { get; }
@@ -49,7 +44,7 @@ namespace Characters
     public class Character : MonoBehaviour, ITarget
     {
         public enum Type { Player, PlayerMinion, Enemy, Boss, Dummy, Trap }
-        public enum LookingDirection { Right, Left }
+        public enum LookingDirection { Right }
 
         public Type type = Type.Enemy;
         public LookingDirection lookingDirection;
@@ -70,9 +65,6 @@ namespace Characters
         readonly List<Actions.Action> _ownActions = new List<Actions.Action>();
 
         public event System.Action<Actions.Action> onStartAction, onStartCharging, onStopCharging, onCancelCharging;
-        public event GiveDamageDelegate onGiveDamage;
-        public event GaveDamageDelegate onGaveDamage;
-        public event KilledDelegate onKilled;
 
         Character ITarget.character => this;
         Level.DestructibleObject ITarget.damageable => null;
@@ -178,19 +170,13 @@ namespace Characters
             return true;
         }
 
-        // The hit of this character on the target: give-damage chain, the target's health takes it, then gave-damage and killed.
+        // The hit of this character on the target: the target's health takes it.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryAttackCharacter(ITarget target, ref Damage damage)
         {
             var victim = target?.character;
             if (victim == null || victim.health == null || victim.health.dead || damage.@null) return false;
-            if (onGiveDamage != null)
-                foreach (GiveDamageDelegate d in onGiveDamage.GetInvocationList()) if (d(target, ref damage)) return false;
-            if (damage.@null) return false;
-            if (!victim.health.TakeDamage(ref damage, out double dealt)) return false;
-            onGaveDamage?.Invoke(target, damage, dealt);
-            if (victim.health.dead) onKilled?.Invoke(target, ref damage);
-            return true;
+            return victim.health.TakeDamage(ref damage, out _);
         }
 
         public bool GiveStatus(Character target, CharacterStatus.ApplyInfo info)
@@ -199,26 +185,15 @@ namespace Characters
         }
     }
 
-    // Lives on a summoned character; it expires (is destroyed) once its life time has passed on its own clock.
+    // A summoned character's minion part; here only the target of the plug-in's (switched-off) life time patch: nothing summons one.
     public class Minion : MonoBehaviour
     {
         public sealed class Leader { public Character player; }
         public Leader leader;
-        public float lifeTime = 10;
         [SerializeField] float _elapsedLifeTime;
 
-        void Update()
-        {
-            var c = GetComponent<Character>();
-            _elapsedLifeTime += c != null ? c.chronometer.master.deltaTime : Time.deltaTime;
-            TryToExpire();
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void TryToExpire()
-        {
-            if (_elapsedLifeTime >= lifeTime) Destroy(gameObject);
-        }
+        public void TryToExpire() { }
     }
 
     public class CharacterAbilityManager
@@ -242,15 +217,8 @@ namespace Characters
             return instance;
         }
 
+        // Only the target of the plug-in's (switched-off) patch: nothing here removes abilities, so it removes none.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool Remove(IAbility ability)
-        {
-            int i = _instances.FindIndex(x => x.ability == ability);
-            if (i < 0) return false;
-            var instance = _instances[i];
-            _instances.RemoveAt(i);
-            instance.Detach();
-            return true;
-        }
+        public bool Remove(IAbility ability) => false;
     }
 }

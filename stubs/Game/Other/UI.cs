@@ -12,7 +12,6 @@ namespace UI
     public class Dialogue : MonoBehaviour
     {
         public Selectable focused { get; private set; }
-        public bool opened => gameObject.activeSelf;
 
         public virtual void Open() { gameObject.SetActive(true); }
         public virtual void Close() { gameObject.SetActive(false); }
@@ -49,10 +48,9 @@ namespace UI.Upgrades
     // The grid of shop entries: one UpgradeElement child per listed reference.
     public class UpgradableContainer : MonoBehaviour
     {
-        [SerializeField] Panel _panel;
+        [SerializeField] internal Panel _panel;
         readonly List<UpgradeElement> elements = new List<UpgradeElement>();
 
-        public Panel panel { get => _panel; set => _panel = value; }
         public IReadOnlyList<UpgradeElement> currentElements => elements;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -122,7 +120,7 @@ namespace Scenes
             grid.transform.SetParent(shop.transform, false);
             grid.AddComponent<GridLayoutGroup>();
             panel.container = grid.AddComponent<UI.Upgrades.UpgradableContainer>();
-            panel.container.panel = panel;
+            panel.container._panel = panel;
             uiManager.upgradeShop = panel;
             shop.SetActive(false);
         }
