@@ -45,8 +45,8 @@ namespace FanDarkAbilities
             public Character prey;
             public string family = "";
             /// <summary>
-            /// Frost only: how many native hits each frozen enemy has taken since its last ice
-            /// burst.
+            /// Frost only: how many native hits each frozen enemy has taken while frozen. The
+            /// count is dropped once the enemy thaws.
             /// </summary>
             public readonly Dictionary<Character, int> ice = new Dictionary<Character, int>();
             /// <summary>
@@ -460,13 +460,14 @@ namespace FanDarkAbilities
             if (family == "Water" || family == "GraveDigger") { if (rush) m = 0; }
             if (target == null || target.health.dead || target.invulnerable.value || target.evasion.value || target.cinematic.value) return;
             // The first two hits on a frozen target deal nothing. On the third (n is 2), the
-            // counter resets and an immediate Ice burst is queued.
+            // counter reaches three, so KeepFrozen lets the freeze break, and an immediate Ice
+            // burst is queued.
             if (family == "Frost" && target.status != null && target.status.freezed)
             {
                 int n;
                 s.ice.TryGetValue(target, out n);
                 s.ice[target] = n + 1;
-                if (n < 2) m = 0; else { s.ice[target] = 0; Later(h, "Ice", 0, target.transform.position); }
+                if (n < 2) m = 0; else Later(h, "Ice", 0, target.transform.position);
             }
             if (family == "Werewolf")
             {

@@ -143,7 +143,7 @@ namespace FanDarkAbilities
                         Set(obj, field, field.FieldType == typeof(float) ? (object)(float)(raw * factor) : (object)(raw * factor));
                 }
                 else if (value is Characters.Stat.Values || value is Characters.Stat.Value
-                         || value is Array || value is Characters.Abilities.IAbility
+                         || value is System.Collections.IList || value is Characters.Abilities.IAbility
                          || name == "_ability" || name == "_trigger")
                 {
                     Walk(value, cooldown, duration, power, depth + 1);

@@ -191,9 +191,9 @@ namespace FanDarkAbilities
             if(!h.Has(Gift.Destiny))return;
             // Mana charging is multiplied by 1+4×power, so power 1 gives 5×.
             if(s.family=="Mage")foreach(object w in Native(h,"WizardPassive"))MultiplyField(s,w,"_baseManaChargingSpeed",1+4*h.Power(Gift.Destiny));
-            // The summon cooldown is scaled by the final AttackSpeed stat, clamped to at least 0.1
-            // so the cooldown cannot reach zero.
-            if(s.family=="Rockstar")foreach(object r in Native(h,"RockstarPassive"))MultiplyField(s,r,"_summonCooldown",Math.Max(0.1,h.owner.stat.GetFinal(Stat.Kind.AttackSpeed)));
+            // The summon cooldown is divided by the final AttackSpeed stat, so faster attacks
+            // summon sooner. The 0.1 floor caps the factor at 10.
+            if(s.family=="Rockstar")foreach(object r in Native(h,"RockstarPassive"))MultiplyField(s,r,"_summonCooldown",1/Math.Max(0.1,h.owner.stat.GetFinal(Stat.Kind.AttackSpeed)));
             if(s.family=="Ent")
             {
                 Weapon w=h.owner.playerComponents.inventory.weapon.polymorphOrCurrent;
@@ -380,9 +380,9 @@ namespace FanDarkAbilities
         /// </summary>
         public static void Load(EffectHost h,string data){string[] p=data.Split(';');int l;if(int.TryParse(p[0],out l))State(h).mummyLives=l;if(p.Length>1)FateSpecial.Load(h,p[1]);}
         /// <summary>
-        /// Restores field edits, removes this state's invulnerability and forgets the host. A later
-        /// call to State starts from a fresh state.
+        /// Restores field edits and collider radii, removes this state's invulnerability and forgets
+        /// the host. A later call to State starts from a fresh state.
         /// </summary>
-        public static void Cleanup(EffectHost h){FateSpecial.Cleanup(h);SkullState s;if(states.TryGetValue(h,out s)){s.edits.Restore();h.owner.invulnerable.Detach(s);states.Remove(h);}}
+        public static void Cleanup(EffectHost h){FateSpecial.Cleanup(h);SkullState s;if(states.TryGetValue(h,out s)){s.edits.Restore();foreach(KeyValuePair<CircleCollider2D,float> radius in s.radii)if(radius.Key)radius.Key.radius=radius.Value;h.owner.invulnerable.Detach(s);states.Remove(h);}}
     }
 }

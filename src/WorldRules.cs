@@ -85,6 +85,12 @@ namespace FanDarkAbilities
                 return;
             }
             s.nextScan = h.time + 0.5f;
+            // Destroyed enemies compare equal to null; their entries are dropped on each scan, so
+            // the record does not grow through the run.
+            foreach (Character gone in slowed.Keys.Where(delegate(Character c) { return c == null; }).ToArray())
+            {
+                slowed.Remove(gone);
+            }
 
             Character[] enemies = h.Enemies();
             foreach (Character enemy in enemies)
@@ -96,10 +102,10 @@ namespace FanDarkAbilities
                     enemy.chronometer.master.AttachTimeScale(h, Mathf.Max(0.05f, 1f - 0.4f * (float)h.Power(Gift.TimeExchange)));
                     slowed[enemy] = h;
                 }
-                else if (slowed.ContainsKey(enemy))
+                else if (slowed.ContainsKey(enemy) && slowed[enemy] == h)
                 {
-                    // Only enemies recorded in slowed are detached, so losing the gift removes the
-                    // slow on the next scan.
+                    // Only enemies this host recorded in slowed are detached, so losing the gift
+                    // removes the slow on the next scan.
                     enemy.chronometer.master.DetachTimeScale(h);
                     slowed.Remove(enemy);
                 }
@@ -291,6 +297,7 @@ namespace FanDarkAbilities
                         pair.Key.currentSkills[i] = pair.Value[i];
                     }
                     pair.Key.SetSkillButtons();
+                    h.owner.InitializeActions();
                 }
                 s.skills.Clear();
             }

@@ -308,7 +308,7 @@ namespace FanDarkAbilities.Tests
         }
 
         // Genetic copies each weapon's first skill into its second slot, and losing it puts the weapon's own second skill
-        // back and destroys the copy.
+        // back (among the owner's actions too) and destroys the copy.
         [Fact]
         public void GeneticCopiesFirstSkillAndReverts()
         {
@@ -325,6 +325,7 @@ namespace FanDarkAbilities.Tests
                 World.Hold();
                 Host.Program.Run(.6f);
                 Assert.Equal(own, weapon.currentSkills);
+                Assert.Contains(own[1].action, Player.actions);
                 Assert.DoesNotContain(weapon.GetComponentsInChildren<SkillInfo>(true), s => s.name == "FanGeneticSkill");
             }
             finally { World.Hold(); }

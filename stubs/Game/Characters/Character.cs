@@ -60,7 +60,7 @@ namespace Characters
         public readonly CharacterMovement movement = new CharacterMovement();
         public readonly CharacterChronometer chronometer = new CharacterChronometer();
         public readonly KeyedSwitch invulnerable = new KeyedSwitch(), evasion = new KeyedSwitch(), cinematic = new KeyedSwitch();
-        // The actions the character can run now: its own (dash, ...) and those of the held weapon.
+        // The actions the character can run now: its own (dash, ...) and those of the held weapon, of its skills only the equipped ones.
         public readonly List<Actions.Action> actions = new List<Actions.Action>();
         readonly List<Actions.Action> _ownActions = new List<Actions.Action>();
 
@@ -123,7 +123,8 @@ namespace Characters
             actions.Clear();
             actions.AddRange(_ownActions.Where(a => a != null));
             var weapon = playerComponents?.inventory.weapon.polymorphOrCurrent;
-            if (weapon != null) actions.AddRange(weapon.GetComponentsInChildren<Actions.Action>());
+            if (weapon != null) actions.AddRange(weapon.GetComponentsInChildren<Actions.Action>()
+                .Where(a => a.GetComponent<Gear.Weapons.SkillInfo>() is not { } skill || weapon.currentSkills.Contains(skill)));
             foreach (var a in actions) a.Initialize(this);
         }
 
