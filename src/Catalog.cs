@@ -104,11 +104,11 @@ namespace FanDarkAbilities
         /// <summary>
         /// Shorthand for a removable entry with explicit levels and price.
         /// </summary>
-        private static void N(Gift g, string n, int l, int p, string d) { Add(g, n, l, p, d, true); }
+        private static void N(Gift g, string name, int levels, int price, string description) { Add(g, name, levels, price, description, true); }
         /// <summary>
         /// Shorthand for a removable single-level entry priced at 1.
         /// </summary>
-        private static void C(Gift g, string n, string d) { Add(g, n, 1, 1, d, true); }
+        private static void C(Gift g, string name, string description) { Add(g, name, 1, 1, description, true); }
 
         /// <summary>
         /// Runs once, before first use of Catalog; the ordinary abilities come first, then the

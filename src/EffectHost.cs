@@ -238,9 +238,9 @@ namespace FanDarkAbilities
             {
                 // Defense multiplies damage by 1 plus 0.15 per live stack at level 1, or 0.25 per
                 // stack above level 1. For example, three stacks at level 2 give 1.75.
-                double md = 1 + Scale(Gift.Defense, defense.Count * (Level(Gift.Defense) == 1 ? .15 : .25));
-                values.Add(new Stat.Value(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage, md));
-                values.Add(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, md));
+                double multiplier = 1 + Scale(Gift.Defense, defense.Count * (Level(Gift.Defense) == 1 ? .15 : .25));
+                values.Add(new Stat.Value(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage, multiplier));
+                values.Add(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, multiplier));
             }
             Add(values, Gift.MilkyWay, Stat.Kind.EssenceCooldownSpeed, .25 * Level(Gift.MilkyWay));
             Add(values, Gift.Judgment, Stat.Kind.MovementSpeed, .4 * Level(Gift.Judgment));

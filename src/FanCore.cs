@@ -39,7 +39,7 @@ namespace FanDarkAbilities
             if (host == null || !host.Has(Gift.DeadChest)) return true;
             // Keeps available gear whose tag has bit 8 set and bit 16 clear, excluding names in
             // WorldRules.Banned.
-            var items = Enumerable.ToArray(Enumerable.Where(GameResources.GearResource.instance.items, i => i.available && ((int)i.gearTag & 8) != 0 && ((int)i.gearTag & 16) == 0 && !WorldRules.Banned.Contains(i.name)));
+            var items = GameResources.GearResource.instance.items.Where(i => i.available && ((int)i.gearTag & 8) != 0 && ((int)i.gearTag & 16) == 0 && !WorldRules.Banned.Contains(i.name)).ToArray();
             // With nothing left after filtering, the game's own draw runs instead.
             if (items.Length == 0) return true;
             // Drawing from the game's own random keeps the pick on the same sequence; Next(n)

@@ -288,7 +288,7 @@ namespace FanDarkAbilities
                     s.anchor = false;
                     // The throw goes from the mark back toward the swap origin. If the two
                     // coincide, it uses the facing direction instead.
-                    Vector2 dir = (Vector2)(s.origin - s.point).normalized;
+                    Vector2 dir = (s.origin - s.point).normalized;
                     if (dir.sqrMagnitude < .01f) dir = h.owner.lookingDirection == Character.LookingDirection.Right ? Vector2.right : Vector2.left;
                     FanEffect.Projectile(h, s.point, dir, 14, 35 * Power(h), "FateSpear", Color.yellow);
                 }
@@ -327,7 +327,7 @@ namespace FanDarkAbilities
                 {
                     s.stage = false;
                     // The wave travels from the pool toward the owner's current position.
-                    Vector2 dir = (Vector2)(h.owner.transform.position - s.point).normalized;
+                    Vector2 dir = (h.owner.transform.position - s.point).normalized;
                     if (dir.sqrMagnitude < .01f) dir = h.owner.lookingDirection == Character.LookingDirection.Right ? Vector2.right : Vector2.left;
                     FanEffect.Projectile(h, s.point, dir, 10, 35 * Power(h), "FateWave", Color.cyan);
                 }
@@ -352,7 +352,7 @@ namespace FanDarkAbilities
             }
             // Snapshots the due entries first so they can be removed from the list inside the
             // loop.
-            FateSpecial.Pending[] due = s.pending.Where(delegate(Pending p) { return h.time >= p.at; }).ToArray();
+            Pending[] due = s.pending.Where(delegate(Pending p) { return h.time >= p.at; }).ToArray();
             for (int n = 0; n < due.Length; n++)
             {
                 Pending p = due[n];
@@ -442,22 +442,22 @@ namespace FanDarkAbilities
             }
         }
         /// <summary>
-        /// The value m multiplies the damage, and setting it to 0 cancels the hit. Drawbacks are
+        /// The multiplier scales the damage, and setting it to 0 cancels the hit. Drawbacks are
         /// applied before the target check; bonuses are applied after it.
         /// </summary>
-        internal static void Damage(EffectHost h, Character target, ref Damage d, ref double m)
+        internal static void Damage(EffectHost h, Character target, ref Damage d, ref double multiplier)
         {
-            if (!h.Has(Gift.Fate) || !NativeHit(h, d) || m <= 0 || d.@null || d.@base <= 0) return;
+            if (!h.Has(Gift.Fate) || !NativeHit(h, d) || multiplier <= 0 || d.@null || d.@base <= 0) return;
             State s = Get(h);
             string family = s.family;
-            bool melee = d.motionType == Characters.Damage.MotionType.Basic;
-            bool rush = d.motionType == Characters.Damage.MotionType.DashAttack;
-            if (family == "Monkey" && s.armed && h.time < s.until) m = 0;
-            if (family == "Skul" && s.anchor) { if (melee)  m = 0; }
+            bool basic = d.motionType == Characters.Damage.MotionType.Basic;
+            bool dashAttack = d.motionType == Characters.Damage.MotionType.DashAttack;
+            if (family == "Monkey" && s.armed && h.time < s.until) multiplier = 0;
+            if (family == "Skul" && s.anchor) { if (basic)  multiplier = 0; }
             // Native hits do nothing outside the 1.5 s window that Block opens.
-            if (family == "Shield" && h.time >= s.until) m = 0;
-            if (family == "Spear") { if (melee) m = 0; }
-            if (family == "Water" || family == "GraveDigger") { if (rush) m = 0; }
+            if (family == "Shield" && h.time >= s.until) multiplier = 0;
+            if (family == "Spear") { if (basic) multiplier = 0; }
+            if (family == "Water" || family == "GraveDigger") { if (dashAttack) multiplier = 0; }
             if (target == null || target.health.dead || target.invulnerable.value || target.evasion.value || target.cinematic.value) return;
             // The first two hits on a frozen target deal nothing. On the third (n is 2), the
             // counter reaches three, so KeepFrozen lets the freeze break, and an immediate Ice
@@ -467,7 +467,7 @@ namespace FanDarkAbilities
                 int n;
                 s.ice.TryGetValue(target, out n);
                 s.ice[target] = n + 1;
-                if (n < 2) m = 0; else Later(h, "Ice", 0, target.transform.position);
+                if (n < 2) multiplier = 0; else Later(h, "Ice", 0, target.transform.position);
             }
             if (family == "Werewolf")
             {
@@ -478,13 +478,13 @@ namespace FanDarkAbilities
                     s.prey = target; s.until = h.time + 5;
                     FanEffect.Flash(h, target.transform.position, Color.red, .5f);
                 }
-                else if (s.prey != target) m = 0;
+                else if (s.prey != target) multiplier = 0;
             }
-            // Rush hits always deal nothing. At most every 0.4 s per target, burning is consumed
-            // into a delayed reaction, or else poison is turned into burn.
-            if (family == "Alchemist" && rush)
+            // Dash-attack hits always deal nothing. At most every 0.4 s per target, burning is
+            // consumed into a delayed reaction, or else poison is turned into burn.
+            if (family == "Alchemist" && dashAttack)
             {
-                m = 0;
+                multiplier = 0;
                 if (h.Ready("FateReaction" + target.GetInstanceID(), .4f) && target.status != null)
                 {
                     if (target.status.burning)
@@ -501,9 +501,9 @@ namespace FanDarkAbilities
             }
             // Basic hits deal nothing and add a card, at most every 0.15 s per target. The count
             // is capped at 5, and each card refreshes the 4 s expiry.
-            if (family == "Clown" && melee)
+            if (family == "Clown" && basic)
             {
-                m = 0;
+                multiplier = 0;
                 if (!h.Ready("FateCard" + target.GetInstanceID(), .15f)) return;
                 Card card;
                 if (!s.cards.TryGetValue(target, out card)) s.cards[target] = card = new Card();
@@ -528,7 +528,7 @@ namespace FanDarkAbilities
         {
             if (!h.Has(Gift.Fate) || !NativeHit(h, d) || target == null || target.health.dead) return;
             State s = Get(h);
-            // Basic hits poison the target, giving rush hits something to convert.
+            // Basic hits poison the target, giving dash-attack hits something to convert.
             if (s.family == "Alchemist" && d.motionType == Characters.Damage.MotionType.Basic) h.Status(target, CharacterStatus.Kind.Poison);
             if (s.family == "Shield" && d.motionType == Characters.Damage.MotionType.Basic && h.time < s.until)
             {

@@ -172,7 +172,7 @@ namespace FanDarkAbilities
         public static double Multiplier(EffectHost h)
         {
             if (!h.Has(Gift.BigBang)) return 1;
-            // Simultaneous explosions are one universe event, including multi-hit scans.
+            // Explosions at the same moment count as one burst, including multi-hit scans.
             if (h.time < last || h.time - last >= 1) last = h.time;
             if (!(h.time - last < .025f)) return 1;
             return 1 + h.Scale(Gift.BigBang, .25 * h.Level(Gift.BigBang));
@@ -203,8 +203,7 @@ namespace FanDarkAbilities
             };
             foreach (Type type in types)
             {
-                MethodInfo m = AccessTools.Method(type, "Run", new Type[] { typeof(Characters.Character) });
-                yield return m;
+                yield return AccessTools.Method(type, "Run", new Type[] { typeof(Characters.Character) });
             }
         }
 
@@ -349,18 +348,18 @@ namespace FanDarkAbilities
                 __instance != h.owner.ability) return true;
             // An ability is protected if it is a DarkPaladinPassive or is the ability held by a
             // PrisonerPassive stat buff; missing fields or null buffs are skipped.
-            bool replacement = ability.GetType().Name == "DarkPaladinPassive";
+            bool preserve = ability.GetType().Name == "DarkPaladinPassive";
             foreach (object passive in SkullRules.Native(h, "PrisonerPassive"))
                 foreach (string field in new[] { "_brutalityStat", "_tacticsStat", "_survivalStat" })
                 {
-                    FieldInfo owner = AccessTools.Field(passive.GetType(), field);
-                    if (owner == null) continue;
-                    object buff = owner.GetValue(passive);
+                    FieldInfo buffField = AccessTools.Field(passive.GetType(), field);
+                    if (buffField == null) continue;
+                    object buff = buffField.GetValue(passive);
                     if (buff == null) continue;
-                    PropertyInfo reference = AccessTools.Property(buff.GetType(), "ability");
-                    if (reference != null && ReferenceEquals(reference.GetValue(buff, null), ability)) replacement = true;
+                    PropertyInfo buffAbility = AccessTools.Property(buff.GetType(), "ability");
+                    if (buffAbility != null && ReferenceEquals(buffAbility.GetValue(buff, null), ability)) preserve = true;
                 }
-            if (!replacement) return true;
+            if (!preserve) return true;
             // Skipping Remove leaves the ability attached and reports false to the caller.
             __result = false; return false;
         }

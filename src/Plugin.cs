@@ -395,9 +395,8 @@ namespace FanDarkAbilities
             // The font size grows with screen height and never goes below 16; on a 1080-pixel
             // screen it is 1080/55, which rounds down to 19.
             var style=new GUIStyle(GUI.skin.label){font=font,fontSize=Math.Max(16,Screen.height/55),wordWrap=true};
-            // Although the names suggest otherwise, width is used as the left edge at 35% of the
-            // screen width and x is used as the box width at 30%.
-            float width=Screen.width*.35f,y=10f,x=Screen.width*.3f;
+            // The boxes start at 35% of the screen width and are 30% of it wide.
+            float left=Screen.width*.35f,y=10f,width=Screen.width*.3f;
             if(host.Has(Gift.Fission))
             {
                 // The remaining time is divided by the Fission power, with a floor of 0.01 to
@@ -405,15 +404,15 @@ namespace FanDarkAbilities
                 // which shows as 01:00 in yellow; anything under 60 is shown in red.
                 int seconds=(int)Math.Ceiling(host.fissionTime/Math.Max(.01,host.Power(Gift.Fission)));
                 style.normal.textColor=seconds<60?Color.red:Color.yellow;
-                GUI.Box(new Rect(width,y,x,34),"");
-                GUI.Label(new Rect(width+8,y,x-16,34),string.Format("핵분열  {0:00}:{1:00}",seconds/60,seconds%60),style); y+=38;
+                GUI.Box(new Rect(left,y,width,34),"");
+                GUI.Label(new Rect(left+8,y,width-16,34),string.Format("핵분열  {0:00}:{1:00}",seconds/60,seconds%60),style); y+=38;
             }
             if(!details)return;
             string text=host.ActiveSummary(); if(text.Length==0)return;
             // The box height fits the wrapped summary text plus 18 pixels of padding, and the
             // label sits 8 pixels inside the box.
-            style.normal.textColor=Color.white; float height=style.CalcHeight(new GUIContent(text),x-16)+18;
-            GUI.Box(new Rect(width,y,x,height),""); GUI.Label(new Rect(width+8,y+8,x-16,height-16),text,style);
+            style.normal.textColor=Color.white; float height=style.CalcHeight(new GUIContent(text),width-16)+18;
+            GUI.Box(new Rect(left,y,width,height),""); GUI.Label(new Rect(left+8,y+8,width-16,height-16),text,style);
         }
     }
     /// <summary>

@@ -99,8 +99,8 @@ namespace FanDarkAbilities {
         static void Postfix(UpgradeInventory __instance, UpgradeResource.Reference upgrade, int index) {
             if (upgrade.name != "FanWyvern") return;
             if (__instance.upgrades.Any(u => u != null && u.reference.name == "FanWyvernReserve")) return;
-            var knight = UpgradeResource.instance.upgradeReferences.First(r => r.name == "FanWyvernReserve");
-            __instance.TryEquip(knight);
+            var reserve = UpgradeResource.instance.upgradeReferences.First(r => r.name == "FanWyvernReserve");
+            __instance.TryEquip(reserve);
         }
     }
 

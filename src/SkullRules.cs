@@ -137,12 +137,12 @@ namespace FanDarkAbilities
             }
             // while shielded, owned Dark Paladin passives add their stats again on non-Paladin hosts
             if(h.Has(Gift.Destiny)&&fam!="DarkPaladin"&&h.owner.health.shield.amount>0)
-                foreach(object seed in Native(h,"DarkPaladinPassive"))
+                foreach(object passive in Native(h,"DarkPaladinPassive"))
                 {
                     // Only passives the owner currently holds count. A Dark Paladin weapon carried
                     // but not active adds nothing.
-                    if(!(seed is IAbility&&h.owner.ability.Contains((IAbility)seed)))continue;
-                    Stat.Values owned=Get(seed,"_stat") as Stat.Values;
+                    if(!(passive is IAbility&&h.owner.ability.Contains((IAbility)passive)))continue;
+                    Stat.Values owned=Get(passive,"_stat") as Stat.Values;
                     if(owned==null) continue;
                     foreach(Stat.Value v in owned.values)
                     {
@@ -169,7 +169,7 @@ namespace FanDarkAbilities
             // the Slave block effect set and which applies whatever gifts are held.
             if(h.Has(Gift.Destiny)&&st.family=="Champion"&&h.owner.runningMotion!=null&&h.owner.runningMotion.action!=null&&h.owner.runningMotion.action.type==Characters.Actions.Action.Type.Skill||h.time<st.invincibleUntil)h.owner.invulnerable.Attach(st);
             // The Living Armor gauge gains 5 per second scaled by Destiny power, added every tick.
-            if(h.Has(Gift.Destiny)&&st.family=="LivingArmor")foreach(object seed in Native(h,"LivingArmorPassive")){ValueGauge g=Get(seed,"_gauge") as ValueGauge;if(g!=null)g.Add(5*dt*(float)h.Power(Gift.Destiny));}
+            if(h.Has(Gift.Destiny)&&st.family=="LivingArmor")foreach(object passive in Native(h,"LivingArmorPassive")){ValueGauge g=Get(passive,"_gauge") as ValueGauge;if(g!=null)g.Add(5*dt*(float)h.Power(Gift.Destiny));}
             if(h.Has(Gift.Destiny)&&h.time>=st.nextTick)
             {
                 // Once-per-second effects. At 1 s cadence the Frost strike deals 4×power true
@@ -207,7 +207,7 @@ namespace FanDarkAbilities
                 foreach(Characters.Abilities.Weapons.Yaksha.YakshaHome home in UnityEngine.Object.FindObjectsOfType<Characters.Abilities.Weapons.Yaksha.YakshaHome>())
                     foreach(string field in new[]{"_enterBoundary","_exitBoundary"})
                     {
-                        object b=Get(home,field);CircleCollider2D c=b as CircleCollider2D;
+                        CircleCollider2D c=Get(home,field) as CircleCollider2D;
                         if(c==null)continue;
                         if(!s.radii.ContainsKey(c))s.radii[c]=c.radius;
                         // Radius is the recorded original ×(1+0.25×power), so power 1 gives +25%.
@@ -253,25 +253,25 @@ namespace FanDarkAbilities
                 if(s.family=="King"&&UnityEngine.Random.value<0.25*h.Power(Gift.Destiny))a.cooldown.stacks=Math.Min(a.cooldown.maxStack,a.cooldown.stacks+1);
             }
         }
-        public static void Damage(EffectHost h,Character target,ref Damage d,ref double m)
+        public static void Damage(EffectHost h,Character target,ref Damage d,ref double multiplier)
         {
-            // Fate design and special modifiers adjust d and m before the Destiny family bonuses
-            // multiply in.
-            FateDesign.Damage(h,target,ref d,ref m);
-            FateSpecial.Damage(h,target,ref d,ref m);
+            // Fate design and special modifiers adjust d and the multiplier before the Destiny
+            // family bonuses multiply in.
+            FateDesign.Damage(h,target,ref d,ref multiplier);
+            FateSpecial.Damage(h,target,ref d,ref multiplier);
             if(!h.Has(Gift.Destiny))return;
             SkullState s=State(h);
             // Applies only when exactly one enemy is present.
             if(s.family=="Hunter"&&h.Enemies().Length==1)d.criticalDamageMultiplier*=1+h.Scale(Gift.Destiny,0.35);
-            if(s.family=="Spear"&&d.motionType==Characters.Damage.MotionType.Dash)m*=1+h.Scale(Gift.Destiny,0.4);
+            if(s.family=="Spear"&&d.motionType==Characters.Damage.MotionType.Dash)multiplier*=1+h.Scale(Gift.Destiny,0.4);
             if(s.family=="Samurai"&&target!=null&&target.status!=null&&target.status.wounded)d.SetGuaranteedCritical(int.MinValue,true);
             // Matches any damage key containing "explos", case-insensitively.
-            if(s.family=="Bomber"&&d.key.ToLowerInvariant().Contains("explos"))m*=1+h.Scale(Gift.Destiny,0.3);
-            if(s.family=="HeroSkul")if(h.Enemies().Any(e=>e.type==Character.Type.Boss))m*=1+h.Scale(Gift.Destiny,0.4);
-            if(s.family=="PlagueDoctor"&&target!=null&&target.status!=null&&target.status.poisoned)m*=1+h.Scale(Gift.Destiny,0.3);
-            if(s.family=="Dominator"&&h.time<s.skillUntil&&d.motionType==Characters.Damage.MotionType.Basic)m*=1+h.Scale(Gift.Destiny,0.3);
+            if(s.family=="Bomber"&&d.key.ToLowerInvariant().Contains("explos"))multiplier*=1+h.Scale(Gift.Destiny,0.3);
+            if(s.family=="HeroSkul")if(h.Enemies().Any(e=>e.type==Character.Type.Boss))multiplier*=1+h.Scale(Gift.Destiny,0.4);
+            if(s.family=="PlagueDoctor"&&target!=null&&target.status!=null&&target.status.poisoned)multiplier*=1+h.Scale(Gift.Destiny,0.3);
+            if(s.family=="Dominator"&&h.time<s.skillUntil&&d.motionType==Characters.Damage.MotionType.Basic)multiplier*=1+h.Scale(Gift.Destiny,0.3);
             // A 0.2×power chance to triple the damage multiplier.
-            if(s.family=="Gambler"&&UnityEngine.Random.value<0.2*h.Power(Gift.Destiny))m*=3;
+            if(s.family=="Gambler"&&UnityEngine.Random.value<0.2*h.Power(Gift.Destiny))multiplier*=3;
         }
         public static void Gave(EffectHost h,Character target,Damage d,double dealt)
         {
@@ -289,7 +289,7 @@ namespace FanDarkAbilities
             if(s.family=="Alchemist"&&d.motionType==Characters.Damage.MotionType.Skill&&UnityEngine.Random.value<h.Scale(Gift.Destiny,0.2))h.Status(target,CharacterStatus.Kind.Poison);
             if(s.family=="Clown"&&d.critical&&h.Ready("Clown",0.3f))h.Strike(target,5*h.Power(Gift.Destiny),"ClownKnife",false,Characters.Damage.AttackType.Override);
             // Every Champion hit adds 15×power to the native Fighter gauge.
-            if(s.family=="Champion")foreach(object seed in Native(h,"FighterPassive")){ValueGauge g=Get(seed,"_gauge") as ValueGauge;if(g!=null)g.Add(15*(float)h.Power(Gift.Destiny));}
+            if(s.family=="Champion")foreach(object passive in Native(h,"FighterPassive")){ValueGauge g=Get(passive,"_gauge") as ValueGauge;if(g!=null)g.Add(15*(float)h.Power(Gift.Destiny));}
             if(s.family=="GuanYu"&&d.motionType==Characters.Damage.MotionType.Skill&&h.Ready("GuanYu",2))h.Strike(target,20*h.Power(Gift.Destiny),"GuanYuBlade",false,Characters.Damage.AttackType.True);
             if(s.family=="Dracula"&&d.critical&&h.Ready("Dracula",0.5f))h.owner.health.Heal(h.Power(Gift.Destiny),true);
             if(s.family=="Slime"||s.family=="PlagueDoctor")if(UnityEngine.Random.value<0.15*h.Power(Gift.Destiny))h.Status(target,CharacterStatus.Kind.Poison);

@@ -157,8 +157,7 @@ namespace FanDarkAbilities
                         // tries again.
                         if (ctors != null && ctors.Length > 0 && ctors[0].Provide(victim))
                         {
-                            DarkEnemy face = victim.GetComponent<DarkEnemy>();
-                            face.RunIntro();
+                            victim.GetComponent<DarkEnemy>().RunIntro();
                             h.Mark(victim).dark = true;
                             s.darkProvided = true;
                         }
@@ -305,27 +304,27 @@ namespace FanDarkAbilities
             Characters.Player.UpgradeInventory upgrade = h.owner.playerComponents.inventory.upgrade;
             if (h.Has(Gift.WyvernTail) && h.Has(Gift.WyvernHead) && !h.Has(Gift.Wyvern))
             {
-                // hi and ti are the inventory indices of the upgrades named after catalog entries
-                // 50 and 51. Fusion runs only when both are found.
-                int hi = upgrade.upgrades.FindIndex(delegate(UpgradeObject u)
+                // tailIndex and headIndex are the inventory indices of the two halves. Fusion
+                // runs only when both are found.
+                int tailIndex = upgrade.upgrades.FindIndex(delegate(UpgradeObject u)
                 {
-                    return u != null && u.reference.name == Catalog.All[50].id;
+                    return u != null && u.reference.name == Catalog.All[(int)Gift.WyvernTail].id;
                 });
-                int ti = upgrade.upgrades.FindIndex(delegate(UpgradeObject u)
+                int headIndex = upgrade.upgrades.FindIndex(delegate(UpgradeObject u)
                 {
-                    return u != null && u.reference.name == Catalog.All[51].id;
+                    return u != null && u.reference.name == Catalog.All[(int)Gift.WyvernHead].id;
                 });
-                if (hi >= 0 && ti >= 0)
+                if (tailIndex >= 0 && headIndex >= 0)
                 {
-                    // The upgrade at ti is removed first. Entry 54's upgrade is then equipped at
-                    // hi, and FanWyvernReserve at ti.
-                    upgrade.Remove(ti);
+                    // The head is removed first. The Wyvern is then equipped in the tail's slot,
+                    // and FanWyvernReserve in the head's.
+                    upgrade.Remove(headIndex);
                     upgrade.EquipAt(Characters.Gear.Upgrades.UpgradeResource.instance.upgradeReferences
                         .First(delegate(Characters.Gear.Upgrades.UpgradeResource.Reference r)
-                            { return r.name == Catalog.All[54].id; }), hi);
+                            { return r.name == Catalog.All[(int)Gift.Wyvern].id; }), tailIndex);
                     upgrade.EquipAt(Characters.Gear.Upgrades.UpgradeResource.instance.upgradeReferences
                         .First(delegate(Characters.Gear.Upgrades.UpgradeResource.Reference r)
-                            { return r.name == "FanWyvernReserve"; }), ti);
+                            { return r.name == "FanWyvernReserve"; }), headIndex);
                 }
             }
             foreach (Rarity r in System.Enum.GetValues(typeof(Rarity)))
@@ -487,9 +486,9 @@ namespace FanDarkAbilities
             Characters.Player.WeaponInventory weapon = h.owner.playerComponents.inventory.weapon;
             string backup = "";
             // If an upgrade named FanDoppelganger is held, no backup is written.
-            bool masked = h.owner.playerComponents.inventory.upgrade.upgrades.Any(delegate (UpgradeObject u)
+            bool doppelgangerHeld = h.owner.playerComponents.inventory.upgrade.upgrades.Any(delegate (UpgradeObject u)
             { return u != null && u.reference.name == "FanDoppelganger"; });
-            if (s.duplicate && s.backup != null && !masked)
+            if (s.duplicate && s.backup != null && !doppelgangerHeld)
             {
                 IStackable stackable = s.backup.GetComponentInChildren<IStackable>(true);
                 // Example: clone held, backup named Axe with stack 2.5 and skills a and b gives
