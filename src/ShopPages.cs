@@ -80,14 +80,14 @@ namespace FanDarkAbilities {
             if (font == null) font = Font.CreateDynamicFontFromOSFont("Malgun Gothic", 18);
             // The text size scales with screen height, with a floor of 14. A 1080-pixel screen
             // gives 18.
-            var st = new GUIStyle(GUI.skin.button) { font = font, fontSize = Mathf.Max(14, Screen.height / 60) };
+            var style = new GUIStyle(GUI.skin.button) { font = font, fontSize = Mathf.Max(14, Screen.height / 60) };
             var w = Screen.width * 0.17f;
             var x = Screen.width * 0.105f;
             var y = Screen.height * 0.81f;
             var h = Screen.height * 0.040f;
-            if (GUI.Button(new Rect(x, y, w * 0.24f, h), "◀", st)) Show((page + pages - 1) % pages, true);
-            GUI.Label(new Rect(x + w * 0.27f, y, w * 0.55f, h), (page + 1) + " / " + pages + "  [PgUp / PgDn]", st);
-            if (GUI.Button(new Rect(x + w * 0.76f, y, w * 0.24f, h), "▶", st)) Show((page + 1) % pages, true);
+            if (GUI.Button(new Rect(x, y, w * 0.24f, h), "◀", style)) Show((page + pages - 1) % pages, true);
+            GUI.Label(new Rect(x + w * 0.27f, y, w * 0.55f, h), (page + 1) + " / " + pages + "  [PgUp / PgDn]", style);
+            if (GUI.Button(new Rect(x + w * 0.76f, y, w * 0.24f, h), "▶", style)) Show((page + 1) % pages, true);
         }
     }
 
